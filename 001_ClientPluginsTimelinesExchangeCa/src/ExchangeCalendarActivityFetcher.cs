@@ -1,0 +1,68 @@
+using System;
+using System.Collections.Generic;
+using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Client.Plugins;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Common.Servers.Repositories;
+using Finkit.ManicTime.Shared.Trace;
+using Finkit.ManicTime.Client.Views.DayView;
+using Finkit.ManicTime.Plugins.Folders;
+using Finkit.ManicTime.Plugins.Groups;
+using Finkit.ManicTime.Shared.AppSettings.FolderSyncSettings;
+using Finkit.ManicTime.Shared.Defaults;
+using Finkit.ManicTime.Shared.Diagnostics;
+using Finkit.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Shared.IntegrationPoints.Data;
+using Finkit.ManicTime.Shared.ManicTimeGrammar;
+using Finkit.ManicTime.Shared.Versioning;
+using Finkit.ManicTime.Common.Entities;
+using Finkit.ManicTime.Plugins;
+using Finkit.ManicTime.Shared.Time;
+
+namespace ClientPlugins.Timelines.ExchangeCalendar
+{
+	public class ExchangeCalendarActivityFetcher : IActivityFetcher
+	{
+        #region Private fields
+
+        readonly ITimelineEntityFactory timelineEntityFactory;
+	    private readonly ManicTime.Office365Calendar.Office365Credentials m_credentials;
+        private readonly ManicTime.Office365Calendar.Office365CalendarService m_office365CalenderService;
+        private readonly IPE panel;
+        private readonly GlobalAppSettings globalAppSettings;
+
+        #endregion
+
+        public ExchangeCalendarActivityFetcher(ITimelineEntityFactory timelineEntityFactory,
+            ManicTime.Office365Calendar.Office365Credentials credentials,
+            ManicTime.Office365Calendar.Office365CalendarService office365CalenderService, IPE iIpe,
+            GlobalAppSettings globalAppSettings)
+        {
+            this.timelineEntityFactory = timelineEntityFactory;
+		    m_office365CalenderService = office365CalenderService;
+		    this.globalAppSettings = globalAppSettings;
+			this.m_credentials = credentials;
+            this.panel = iIpe;
+        }
+
+        public IEnumerable<Activity> Enumerate(Timeline timeline, int startDate, int endDate,
+			string query, DefaultNodeBehavior defaultNodeBehavior)
+        {
+            Func<Group> groupFactory = () => timelineEntityFactory.Create<Group>(timeline);
+            Func<Activity> activityFactory = () => timelineEntityFactory.Create<Activity>(timeline);
+
+            DayStartShift dayShift = new DayStartShift(globalAppSettings.DayStartOffset);
+
+		    ManicTime.Office365Calendar.SyncSession session = new ManicTime.Office365Calendar.SyncSession();
+            session.UpdateFrom(new DateTime(LocalDateConverter.ConvertToLocalDateTime(startDate), DateTimeKind.Unspecified), dayShift);
+            session.UpdateTo(new DateTime(LocalDateConverter.ConvertToLocalDateTime(endDate), DateTimeKind.Unspecified).AddDays(1), dayShift);
+            
+            IEnumerable<Activity> activities = m_office365CalenderService.SyncCalendar(timelineEntityFactory,
+				m_credentials, session, timeline, timeline.Data, query, dayShift, panel);
+
+            foreach (Activity activity1 in activities)
+			    yield return activity1;
+		}
+	}
+}

@@ -1,0 +1,21 @@
+using System;
+using JumpList.Automatic;
+
+namespace Plugins.CustomTitle
+{
+    public class AutomaticDestinationWithTimestamp
+    {
+        private readonly AutomaticDestination automaticDestination;
+        private readonly DateTime timestamp;
+
+        public AutomaticDestinationWithTimestamp(AutomaticDestination automaticDestination, DateTime timestamp)
+        {
+            this.automaticDestination = automaticDestination;
+            this.timestamp = timestamp;
+        }
+
+        public AutomaticDestination AutomaticDestination => this.automaticDestination;
+
+        public DateTime Timestamp => this.timestamp;
+    }
+}

@@ -1,0 +1,28 @@
+using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
+using ManicTime;
+using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
+using Microsoft.Extensions.DependencyInjection;
+namespace Plugins.CustomTitle;
+
+/// <summary>
+/// Service configurator for Custom title plugin
+/// </summary>
+public class CustomTitlePluginServiceConfigurator: IServiceConfigurator
+{
+    private readonly PluginContext pluginContext;
+    public CustomTitlePluginServiceConfigurator(PluginContext pluginContext)
+    {
+        this.pluginContext = pluginContext;
+    }
+
+    public void ConfigureServices(IServiceCollection services)
+    {
+        JumpListRecentFileRetriever jumpListRecentFileRetriever = new();
+        CustomTitleRetreiver? retreiver = null;
+
+        services.AddSingleton<JumpListRecentFileRetriever>(jumpListRecentFileRetriever);
+        retreiver = new CustomTitleRetreiver(pluginContext.AssemblyDir, pluginContext.ContentDir, jumpListRecentFileRetriever);
+        services.AddSingleton<CustomTitleRetreiver>(retreiver);
+        services.AddSingleton<IDocumentRetreiver>(retreiver);
+    }
+}

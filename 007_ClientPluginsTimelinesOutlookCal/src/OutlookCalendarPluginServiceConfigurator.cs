@@ -1,0 +1,13 @@
+using Oblatix.ManicTime.Common;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace ClientPlugins.Timelines.OutlookCalendar;
+
+public class OutlookCalendarPluginServiceConfigurator : ManicTime.IServiceConfigurator
+{
+	public void ConfigureServices(Microsoft.Extensions.DependencyInjection.IServiceCollection services)
+	{
+		services.AddSingleton<OutlookCalendarDayViewLoader>();
+		services.AddSingleton<OutlookCalendarActivityFetcher>();
+	}
+}
