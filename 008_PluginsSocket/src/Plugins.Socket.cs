@@ -209,7 +209,7 @@ public class DocumentExtension : WebSocketBehavior
     {
     }
 
-    protected override void OnError(ErrorEventArgs e)
+    protected override void OnError(WebSocketSharp.ErrorEventArgs e)
     {
     }
 }

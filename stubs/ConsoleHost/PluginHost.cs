@@ -1,0 +1,196 @@
+// The console host's loading and jobs, done as the host program does them (see Program.cs).
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using Finkit.ManicTime.Shared.Plugins;
+using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
+using ManicTime;
+using ManicTime.Client.Tracker.EventTracking.Handlers.StatusTracking;
+using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace ConsoleHost;
+
+public class PluginHost
+{
+    private const string Help = "commands: document <process> <pid> <handle> <title...> | status <process> <pid> | quit";
+
+    private readonly string dataDir;
+    private readonly TextWriter output;
+    private readonly List<object> plugins = new();
+
+    public PluginHost(string dataDir, TextWriter output)
+    {
+        this.dataDir = dataDir;
+        this.output = output;
+    }
+
+    public IServiceProvider Services { get; private set; }
+
+    /// <summary>Configures every part next to the host, builds the container and creates the [Plugin] classes.</summary>
+    public void Load()
+    {
+        IServiceCollection services = new ServiceCollection();
+        var parts = new List<(Assembly Assembly, PluginContext Context)>();
+        var hostAssemblyName = typeof(IServiceConfigurator).Assembly.GetName().Name;
+        foreach (var file in Directory.GetFiles(AppContext.BaseDirectory, "*.dll").Order())
+        {
+            Assembly assembly;
+            try
+            {
+                assembly = Assembly.LoadFrom(file);
+            }
+            catch (BadImageFormatException)
+            {
+                continue;
+            }
+            if (!assembly.GetReferencedAssemblies().Any(a => a.Name == hostAssemblyName))
+                continue;
+            var configurators = LoadableTypes(assembly).Where(t => typeof(IServiceConfigurator).IsAssignableFrom(t) && t.IsClass && !t.IsAbstract).ToArray();
+            if (configurators.Length == 0)
+                continue;
+            var name = assembly.GetName().Name;
+            var context = new PluginContext(name, Path.GetDirectoryName(assembly.Location), Path.Combine(dataDir, "Content", name));
+            Directory.CreateDirectory(context.ContentDir);
+            try
+            {
+                var partServices = new ServiceCollection();
+                foreach (var type in configurators)
+                {
+                    var configurator = type.GetConstructor(new[] { typeof(PluginContext) }) != null
+                        ? Activator.CreateInstance(type, context)
+                        : Activator.CreateInstance(type);
+                    ((IServiceConfigurator)configurator).ConfigureServices(partServices);
+                }
+                foreach (var descriptor in partServices)
+                    services.Add(descriptor);
+                parts.Add((assembly, context));
+            }
+            catch (Exception ex)
+            {
+                Report($"part {name} could not load", ex);
+            }
+        }
+
+        var provider = new FuncServiceProvider(services.BuildServiceProvider());
+        Services = provider;
+        foreach (var (assembly, context) in parts)
+        {
+            foreach (var type in LoadableTypes(assembly).Where(t => t.GetCustomAttribute<PluginAttribute>() != null))
+            {
+                try
+                {
+                    var takesContext = type.GetConstructors().Any(c => c.GetParameters().Any(p => p.ParameterType == typeof(PluginContext)));
+                    plugins.Add(ActivatorUtilities.CreateInstance(provider, type, takesContext ? new object[] { context } : Array.Empty<object>()));
+                }
+                catch (Exception ex)
+                {
+                    Report($"plug-in {type.Name} could not load", ex);
+                }
+            }
+            output.WriteLine($"loaded {assembly.GetName().Name}");
+        }
+    }
+
+    /// <summary>Asks the document retrievers in their call order; the first document wins.</summary>
+    public DocumentInfo GetDocument(ApplicationInfo application)
+    {
+        foreach (var retriever in Services.GetServices<IDocumentRetreiver>().OrderBy(r => r.GetType().GetCustomAttribute<DocumentRetreiverAttribute>()?.CallOrder ?? 0))
+        {
+            try
+            {
+                var document = retriever.GetDocument(application);
+                if (document != null)
+                    return document;
+            }
+            catch (Exception ex)
+            {
+                Report(retriever.GetType().Name, ex);
+            }
+        }
+        return null;
+    }
+
+    /// <summary>Asks the status providers from the highest priority down; the first answer wins.</summary>
+    public ApplicationStatus? GetStatus(ActiveProcess process)
+    {
+        return Services.GetServices<IApplicationStatusProvider>()
+            .OrderByDescending(p => p.GetType().GetCustomAttribute<ApplicationStatusProviderAttribute>()?.ApplicationStatusPriority ?? ApplicationStatusPriority.Normal)
+            .Select(p => p.GetApplicationStatus(process, 0))
+            .FirstOrDefault(status => status != null);
+    }
+
+    public void Execute(string line)
+    {
+        var words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        try
+        {
+            switch (words.FirstOrDefault())
+            {
+                case null:
+                    break;
+                case "document":
+                    var document = GetDocument(new ApplicationInfo
+                    {
+                        ProcessName = words[1],
+                        ProcessId = int.Parse(words[2]),
+                        WindowHandle = nint.Parse(words[3]),
+                        WindowTitle = string.Join(' ', words.Skip(4))
+                    });
+                    output.WriteLine(document == null
+                        ? "no document"
+                        : $"document: type={document.DocumentType} group={document.DocumentGroupName} name={document.DocumentName} title={document.Title}");
+                    break;
+                case "status":
+                    var status = GetStatus(new ActiveProcess { ProcessName = words[1], ProcessId = int.Parse(words[2]) });
+                    output.WriteLine(status == null ? "no status" : $"status: {status}");
+                    break;
+                default:
+                    output.WriteLine(Help);
+                    break;
+            }
+        }
+        catch (Exception ex) when (ex is IndexOutOfRangeException or FormatException)
+        {
+            output.WriteLine(Help);
+        }
+        catch (Exception ex)
+        {
+            Report(words[0], ex);
+        }
+    }
+
+    private void Report(string what, Exception ex)
+    {
+        while (ex is TargetInvocationException or TypeInitializationException or AggregateException && ex.InnerException != null)
+            ex = ex.InnerException;
+        output.WriteLine($"{what}: {ex.GetType().Name}: {ex.Message}");
+    }
+
+    private static IEnumerable<Type> LoadableTypes(Assembly assembly)
+    {
+        try
+        {
+            return assembly.GetTypes();
+        }
+        catch (ReflectionTypeLoadException ex)
+        {
+            return ex.Types.Where(t => t != null);
+        }
+    }
+
+    /// <summary>Gives Func&lt;T&gt; factories over the container, as the host's container does.</summary>
+    private sealed class FuncServiceProvider(IServiceProvider inner) : IServiceProvider
+    {
+        private static readonly MethodInfo CreateFactory = typeof(FuncServiceProvider).GetMethod(nameof(Factory), BindingFlags.NonPublic | BindingFlags.Instance);
+
+        public object GetService(Type serviceType) =>
+            serviceType.IsGenericType && serviceType.GetGenericTypeDefinition() == typeof(Func<>)
+                ? CreateFactory.MakeGenericMethod(serviceType.GetGenericArguments()).Invoke(this, null)
+                : inner.GetService(serviceType);
+
+        private Func<T> Factory<T>() => () => inner.GetRequiredService<T>();
+    }
+}
