@@ -4,18 +4,21 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text.Json;
 using Finkit.ManicTime.Shared.Plugins;
 using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
 using ManicTime;
 using ManicTime.Client.Tracker.EventTracking.Handlers.StatusTracking;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
 using Microsoft.Extensions.DependencyInjection;
+using UIAComWrapper;
 
 namespace ConsoleHost;
 
 public class PluginHost
 {
-    private const string Help = "commands: document <process> <pid> <handle> <title...> | status <process> <pid> | quit";
+    private const string Help = "commands: document <process> <pid> <handle> <title...> | status <process> <pid>"
+        + " | tree <handle> <json file> | quit";
 
     private readonly string dataDir;
     private readonly TextWriter output;
@@ -33,6 +36,7 @@ public class PluginHost
     public void Load()
     {
         IServiceCollection services = new ServiceCollection();
+        services.AddLogging();
         var parts = new List<(Assembly Assembly, PluginContext Context)>();
         var hostAssemblyName = typeof(IServiceConfigurator).Assembly.GetName().Name;
         foreach (var file in Directory.GetFiles(AppContext.BaseDirectory, "*.dll").Order())
@@ -147,6 +151,10 @@ public class PluginHost
                     var status = GetStatus(new ActiveProcess { ProcessName = words[1], ProcessId = int.Parse(words[2]) });
                     output.WriteLine(status == null ? "no status" : $"status: {status}");
                     break;
+                case "tree":
+                    AutomationElement.SetTree(nint.Parse(words[1]), ReadElement(JsonDocument.Parse(File.ReadAllText(words[2])).RootElement));
+                    output.WriteLine($"tree set for window {words[1]}");
+                    break;
                 default:
                     output.WriteLine(Help);
                     break;
@@ -168,6 +176,14 @@ public class PluginHost
             ex = ex.InnerException;
         output.WriteLine($"{what}: {ex.GetType().Name}: {ex.Message}");
     }
+
+    /// <summary>An element from JSON: ControlType, Name, AutomationId, IsSelected and Children, all but the first optional.</summary>
+    private static AutomationElement ReadElement(JsonElement json) =>
+        new((ControlType)typeof(ControlType).GetField(json.GetProperty("ControlType").GetString()).GetValue(null),
+            json.TryGetProperty("Name", out var name) ? name.GetString() : "",
+            json.TryGetProperty("AutomationId", out var id) ? id.GetString() : "",
+            json.TryGetProperty("IsSelected", out var selected) ? selected.GetBoolean() : null,
+            json.TryGetProperty("Children", out var children) ? children.EnumerateArray().Select(ReadElement).ToArray() : Array.Empty<AutomationElement>());
 
     private static IEnumerable<Type> LoadableTypes(Assembly assembly)
     {
