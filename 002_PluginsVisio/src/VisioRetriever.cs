@@ -16,6 +16,8 @@ public class VisioRetriever : ManicTime.Client.Tracker.Win.EventTracking.Publish
 
     private readonly Dictionary<string, DocumentInfo> cachedDocuments = new Dictionary<string, DocumentInfo>();
 
+    protected override DocumentInfo GetDocument(ApplicationInfo application) => GetActiveDocument();
+
     private DocumentInfo? GetActiveDocument()
     {
         DocumentInfo? result;

@@ -18,7 +18,7 @@ public partial class IllustratorRetriever : DocumentRetreiverBase
 	protected override bool CheckForProcess(ApplicationInfo application)
 		=> string.Equals(application.ProcessName, "Illustrator", System.StringComparison.OrdinalIgnoreCase);
 
-	private DocumentInfo? GetDocument(ApplicationInfo application)
+	protected override DocumentInfo? GetDocument(ApplicationInfo application)
 	{
 		dynamic? comApp = null;
 
@@ -27,19 +27,19 @@ public partial class IllustratorRetriever : DocumentRetreiverBase
 			// Bind to the running Adobe Illustrator instance via COM moniker.
 			comApp = MarshalEx.GetActiveObject(GetComMonikerName(application));
 
-			var documents = ReflectionDynamicWrapperExtension.AsReflectionDynamic(comApp).Documents;
+			var documents = ReflectionDynamicWrapperExtension.AsReflectionDynamicWrapper(comApp).Documents;
 
 			// No open documents.
-			if ((int)ReflectionDynamicWrapperExtension.AsReflectionDynamic(documents).Count == 0)
+			if ((int)ReflectionDynamicWrapperExtension.AsReflectionDynamicWrapper(documents).Count == 0)
 				return null;
 
-			var document = ReflectionDynamicWrapperExtension.AsReflectionDynamic(comApp).ActiveDocument;
+			var document = ReflectionDynamicWrapperExtension.AsReflectionDynamicWrapper(comApp).ActiveDocument;
 
 			string documentPath = TryGetFullName(document);
 			if (string.IsNullOrEmpty(documentPath))
 				return null;
 
-			string fullName = ReflectionDynamicWrapperExtension.AsReflectionDynamic(document).FullName;
+			string fullName = ReflectionDynamicWrapperExtension.AsReflectionDynamicWrapper(document).FullName;
 			if (string.IsNullOrEmpty(fullName))
 				return null;
 
