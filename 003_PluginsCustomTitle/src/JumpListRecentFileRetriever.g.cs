@@ -6,6 +6,7 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using Finkit.ManicTime.Shared;
+using Finkit.ManicTime.Shared.Logging;
 using JumpList.Automatic;
 public class JumpListRecentFileRetriever
 {
@@ -46,6 +47,31 @@ public class JumpListRecentFileRetriever
 		if (enabled)
 		{
 			EnsureEncodingRegistered();
+		}
+	}
+	/// <summary>
+	/// The recent file's path for the name, looked for in the destination cached for the process's app id
+	/// and then in all; the answer is not final where the jump lists could not be read.
+	/// </summary>
+	public (string, bool) GetRecentFilePathDocument(string fileName, int processId)
+	{
+		lock (_syncRoot)
+		{
+			try
+			{
+				AutomaticDestinationWithTimestamp destination = GetCachedDestination(processId);
+				var (appId, path, _) = destination is null ? FindRecentFile(fileName) : FindRecentFile(destination, fileName);
+				if (appId is not null)
+				{
+					_appIdCache[processId] = appId;
+				}
+				return (path, true);
+			}
+			catch (Exception ex)
+			{
+				ApplicationLog.WriteError(ex);
+				return (null, false);
+			}
 		}
 	}
 	(string, string, DateTimeOffset?) FindRecentFile(string fileName)

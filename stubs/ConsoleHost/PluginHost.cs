@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text.Json;
+using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Shared.Plugins;
 using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
 using ManicTime;
@@ -18,7 +19,7 @@ namespace ConsoleHost;
 public class PluginHost
 {
     private const string Help = "commands: document <process> <pid> <handle> <title...> | status <process> <pid>"
-        + " | tree <handle> <json file> | quit";
+        + " | tree <handle> <json file> | set <setting> <value> | quit";
 
     private readonly string dataDir;
     private readonly TextWriter output;
@@ -28,15 +29,19 @@ public class PluginHost
     {
         this.dataDir = dataDir;
         this.output = output;
+        Settings = new GlobalAppSettings(dataDir);
     }
 
     public IServiceProvider Services { get; private set; }
+
+    public GlobalAppSettings Settings { get; }
 
     /// <summary>Configures every part next to the host, builds the container and creates the [Plugin] classes.</summary>
     public void Load()
     {
         IServiceCollection services = new ServiceCollection();
         services.AddLogging();
+        services.AddSingleton(Settings);
         var parts = new List<(Assembly Assembly, PluginContext Context)>();
         var hostAssemblyName = typeof(IServiceConfigurator).Assembly.GetName().Name;
         foreach (var file in Directory.GetFiles(AppContext.BaseDirectory, "*.dll").Order())
@@ -154,6 +159,10 @@ public class PluginHost
                 case "tree":
                     AutomationElement.SetTree(nint.Parse(words[1]), ReadElement(JsonDocument.Parse(File.ReadAllText(words[2])).RootElement));
                     output.WriteLine($"tree set for window {words[1]}");
+                    break;
+                case "set":
+                    Settings.Set(words[1], string.Join(' ', words.Skip(2)));
+                    output.WriteLine($"{words[1]} = {Settings.GetSnapshot().Get<string>(words[1])}");
                     break;
                 default:
                     output.WriteLine(Help);

@@ -98,3 +98,75 @@ namespace Finkit.ManicTime.Shared.Logging
             Console.Error.WriteLine("[info] " + string.Format(format, args));
     }
 }
+
+namespace Finkit.ManicTime.Shared
+{
+    public class Pair<TFirst, TSecond>
+    {
+        public Pair(TFirst first, TSecond second)
+        {
+            First = first;
+            Second = second;
+        }
+
+        public TFirst First { get; }
+        public TSecond Second { get; }
+    }
+
+    public class Quad<TFirst, TSecond, TThird, TFourth>
+    {
+        public Quad(TFirst first, TSecond second, TThird third, TFourth fourth)
+        {
+            First = first;
+            Second = second;
+            Third = third;
+            Fourth = fourth;
+        }
+
+        public TFirst First { get; }
+        public TSecond Second { get; }
+        public TThird Third { get; }
+        public TFourth Fourth { get; }
+    }
+
+    public static class TupleExtensions
+    {
+        /// <summary>True when every item is null.</summary>
+        public static bool IsNull<T1, T2, T3>(this (T1, T2, T3) tuple) =>
+            tuple.Item1 == null && tuple.Item2 == null && tuple.Item3 == null;
+    }
+}
+
+namespace Finkit.ManicTime.Shared.TimeProviders
+{
+    /// <summary>The host's clock; System is the machine's own.</summary>
+    public class Clock
+    {
+        public static Clock System { get; } = new Clock();
+
+        public DateTime DateTimeToday() => DateTime.Today;
+    }
+}
+
+namespace Finkit.ManicTime.Shared.Helpers
+{
+    public static class IOHelper
+    {
+        /// <summary>Runs the action, trying again a few times while the file is busy.</summary>
+        public static void PerformIOActionWithRetry(Action action)
+        {
+            for (var attempt = 1; ; attempt++)
+            {
+                try
+                {
+                    action();
+                    return;
+                }
+                catch (System.IO.IOException) when (attempt < 5)
+                {
+                    System.Threading.Thread.Sleep(100 * attempt);
+                }
+            }
+        }
+    }
+}

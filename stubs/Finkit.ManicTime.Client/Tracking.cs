@@ -75,3 +75,32 @@ namespace ManicTime.Client.Tracker.EventTracking.Handlers.StatusTracking
         public ApplicationStatusPriority ApplicationStatusPriority { get; set; }
     }
 }
+
+namespace ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking
+{
+    /// <summary>A document remembered for an application for a while, matched by the cache option.</summary>
+    public class DocumentCache
+    {
+        private static readonly TimeSpan Lifetime = TimeSpan.FromMinutes(1);
+        private readonly DateTime cachedAt = DateTime.UtcNow;
+        private readonly ApplicationInfo application;
+        private readonly DocumentCacheOption cacheOption;
+
+        public DocumentCache(ApplicationInfo applicationInfo, DocumentInfo documentInfo, DocumentCacheOption cacheOption)
+        {
+            application = applicationInfo;
+            Document = documentInfo;
+            this.cacheOption = cacheOption;
+        }
+
+        public DocumentInfo Document { get; }
+
+        public bool IsUpToDate() => DateTime.UtcNow - cachedAt < Lifetime;
+
+        public bool IsMatch(ApplicationInfo applicationInfo) =>
+            string.Equals(applicationInfo.ProcessName, application.ProcessName, StringComparison.OrdinalIgnoreCase)
+            && (cacheOption == DocumentCacheOption.ApplicationNameAndTitle
+                ? applicationInfo.WindowTitle == application.WindowTitle
+                : applicationInfo.ProcessId == application.ProcessId);
+    }
+}
