@@ -1,19 +1,42 @@
 using System;
 using System.IO;
+using System.Linq;
 using ConsoleHost;
+using ManicTime.Office365Calendar;
+using Microsoft.AspNetCore.Builder;
+using StandIn;
 
 namespace Tests;
 
-/// <summary>One console host for the whole run: part 008's server holds a fixed port.</summary>
+/// <summary>
+/// One console host for the whole run (part 008's server holds a fixed port), loaded after the stand-in
+/// services have started and the address settings point at them.
+/// </summary>
 public static class TestHost
 {
     private static readonly Lazy<PluginHost> host = new(() =>
     {
-        var dataDir = Path.Combine(Path.GetTempPath(), "plugin-tests-" + Guid.NewGuid().ToString("N"));
-        var loaded = new PluginHost(dataDir, TextWriter.Null);
+        var services = StandInServices.Create(Path.Combine(AppContext.BaseDirectory, "data", "standins.json"), 0);
+        services.StartAsync().Wait();
+        var address = services.Urls.First();
+        Environment.SetEnvironmentVariable(DataAccessApi.AddressSetting, address + "/graph/");
+
+        var loaded = new PluginHost(TempFolder("host"), TextWriter.Null);
         loaded.Load();
         return loaded;
     });
 
     public static PluginHost Instance => host.Value;
+
+    public static string TempFolder(string name) => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), $"plugin-tests-{name}-{Guid.NewGuid():N}")).FullName;
+
+    /// <summary>A timeline of the source type made by the host from these properties.</summary>
+    public static string AddTimeline(string sourceType, string properties)
+    {
+        var name = Guid.NewGuid().ToString("N");
+        var file = Path.Combine(TempFolder("timeline"), "timeline.json");
+        File.WriteAllText(file, properties);
+        Instance.AddTimeline(name, sourceType, file);
+        return name;
+    }
 }

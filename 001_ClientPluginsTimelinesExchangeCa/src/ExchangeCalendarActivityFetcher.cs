@@ -4,19 +4,11 @@ using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Client.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
-using Finkit.ManicTime.Common.Servers.Repositories;
-using Finkit.ManicTime.Shared.Trace;
 using Finkit.ManicTime.Client.Views.DayView;
 using Finkit.ManicTime.Plugins.Folders;
 using Finkit.ManicTime.Plugins.Groups;
-using Finkit.ManicTime.Shared.AppSettings.FolderSyncSettings;
-using Finkit.ManicTime.Shared.Defaults;
-using Finkit.ManicTime.Shared.Diagnostics;
 using Finkit.ManicTime.Shared.Helpers;
-using Finkit.ManicTime.Shared.IntegrationPoints.Data;
 using Finkit.ManicTime.Shared.ManicTimeGrammar;
-using Finkit.ManicTime.Shared.Versioning;
-using Finkit.ManicTime.Common.Entities;
 using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Shared.Time;
 
@@ -27,16 +19,16 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         #region Private fields
 
         readonly ITimelineEntityFactory timelineEntityFactory;
-	    private readonly ManicTime.Office365Calendar.Office365Credentials m_credentials;
-        private readonly ManicTime.Office365Calendar.Office365CalendarService m_office365CalenderService;
+	    private readonly Office365Credentials m_credentials;
+        private readonly Office365CalendarService m_office365CalenderService;
         private readonly IPE panel;
         private readonly GlobalAppSettings globalAppSettings;
 
         #endregion
 
         public ExchangeCalendarActivityFetcher(ITimelineEntityFactory timelineEntityFactory,
-            ManicTime.Office365Calendar.Office365Credentials credentials,
-            ManicTime.Office365Calendar.Office365CalendarService office365CalenderService, IPE iIpe,
+            Office365Credentials credentials,
+            Office365CalendarService office365CalenderService, IPE iIpe,
             GlobalAppSettings globalAppSettings)
         {
             this.timelineEntityFactory = timelineEntityFactory;

@@ -2,18 +2,13 @@ using System.Collections.Generic;
 using System.Linq;
 using Finkit.ManicTime.Client.Plugins;
 using Finkit.ManicTime.Client.Views.DayView;
-using Finkit.ManicTime.Common.Entities;
-using Finkit.ManicTime.Common.Servers.Repositories;
-using Finkit.ManicTime.ExchangeCalendar;
 using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Folders;
 using Finkit.ManicTime.Plugins.Groups;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.AppSettings;
-using Finkit.ManicTime.Shared.IntegrationPoints.Data;
 using System;
-using Finkit.ManicTime.Shared.Defaults;
 using Finkit.ManicTime.Shared.Helpers;
 using Finkit.ManicTime.Shared.Time;
 using ManicTime.Office365Calendar;
@@ -47,6 +42,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         {
             ThreadHelper.QueueUserWorkItem(delegate
                                                {
+                                                   try
+                                                   {
                                                    SyncSession session = new SyncSession();
 
                                                    session.UpdateFrom(fromLocalTime);
@@ -72,6 +69,11 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                                                    onLoadComplete(
                                                        timelines.ToDictionary(t => t,
                                                                               t => loadResults.ContainsKey(t) ? loadResults[t] : null), null);
+                                                   }
+                                                   catch (Exception ex)
+                                                   {
+                                                       onLoadComplete(timelinesWithTimestamps.Keys.ToDictionary(t => t, t => (DayViewLoadResult)null), ex);
+                                                   }
                                                });
         }
     }

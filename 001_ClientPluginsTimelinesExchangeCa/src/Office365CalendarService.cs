@@ -4,12 +4,14 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
-using Oblatix.ManicTime.Client.Main.Logic;
-using Oblatix.ManicTime.Plugins.Timelines;
-using Oblatix.ManicTime.Client.Timelines.Messaging;
-using Oblatix.ManicTime.Common.DependencyInjection;
-using Oblatix.ManicTime.Common.Models;
-using Oblatix.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Client.Main.Logic;
+using Finkit.ManicTime.Plugins;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Groups;
+using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Client.Timelines.Messaging;
+using Finkit.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Shared.Time;
 using ManicTime.Office365Calendar;
 using ManicTime.Office365Calendar.Models;
 
@@ -28,6 +30,29 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             this.authentication = authentication;
             this.timelinesMessageClient = timelinesMessageClient;
             this.dataAccessApi = dataAccessApi;
+        }
+
+        /// <summary>
+        /// The timeline's events over the session's range, a day at a time as the importer takes them, read with the
+        /// timeline's stored token or, for a legacy timeline, its e-mail and password decrypted by the IPE.
+        /// </summary>
+        public Activity[] SyncCalendar(ITimelineEntityFactory timelineEntityFactory, Office365Credentials credentials, SyncSession session,
+            Timeline timeline, object timestamp, string query, DayStartShift dayStartShift, IPE ipe)
+        {
+            var calendarTimeline = (ExchangeCalendarTimeline)timeline;
+            if (calendarTimeline.AccessToken != null)
+                credentials.SetGlobalCredentialsFromTimelineOptions(calendarTimeline);
+
+            var activities = new List<Activity>();
+            for (var from = session.From; from < session.To; from = from.AddDays(1))
+            {
+                activities.AddRange(ExchangeCalendarImporter.GetEvents(calendarTimeline,
+                    () => timelineEntityFactory.Create<Group>(timeline),
+                    () => timelineEntityFactory.Create<Activity>(timeline),
+                    from, from.AddDays(1) < session.To ? from.AddDays(1) : session.To,
+                    this, ipe.Decrypt, dayStartShift));
+            }
+            return activities.ToArray();
         }
 
         public async IAsyncEnumerable<CalendarWithItems> GetSelectedCalendarsWithItems(DateTime from, DateTime to, ExchangeCalendarTimeline timeline = null)

@@ -1,11 +1,23 @@
 // The console host's loading and jobs, done as the host program does them (see Program.cs).
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text.Json;
+using System.Threading.Tasks;
+using Finkit.ManicTime.Client;
+using Finkit.ManicTime.Client.Plugins;
+using Finkit.ManicTime.Client.Timelines.Messaging;
+using Finkit.ManicTime.Client.Views.DayView;
+using Finkit.ManicTime.Plugins;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Shared.Time;
 using Finkit.ManicTime.Shared.Plugins;
 using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
 using ManicTime;
@@ -19,22 +31,29 @@ namespace ConsoleHost;
 public class PluginHost
 {
     private const string Help = "commands: document <process> <pid> <handle> <title...> | status <process> <pid>"
-        + " | tree <handle> <json file> | set <setting> <value> | quit";
+        + " | tree <handle> <json file> | set <setting> <value> | timeline <name> <source type> <json file>"
+        + " | day <name> <yyyy-mm-dd> | fetch <name> <yyyy-mm-dd> <yyyy-mm-dd> | encrypt <password> | quit";
 
     private readonly string dataDir;
     private readonly TextWriter output;
     private readonly List<object> plugins = new();
+    private readonly ConcurrentDictionary<string, Timeline> timelines = new();
 
     public PluginHost(string dataDir, TextWriter output)
     {
         this.dataDir = dataDir;
         this.output = output;
         Settings = new GlobalAppSettings(dataDir);
+        PasswordProtector = new IPE(Path.Combine(dataDir, "password.key"));
     }
 
     public IServiceProvider Services { get; private set; }
 
     public GlobalAppSettings Settings { get; }
+
+    public TimelineRegistry Registry { get; } = new();
+
+    public IPE PasswordProtector { get; }
 
     /// <summary>Configures every part next to the host, builds the container and creates the [Plugin] classes.</summary>
     public void Load()
@@ -42,6 +61,13 @@ public class PluginHost
         IServiceCollection services = new ServiceCollection();
         services.AddLogging();
         services.AddSingleton(Settings);
+        services.AddSingleton(PasswordProtector);
+        services.AddSingleton(new TimelinesMessageClient(Path.Combine(dataDir, "Timelines")));
+        services.AddSingleton<ITimelineTypeRegistry>(Registry);
+        services.AddSingleton<ISourceTypeRegistry>(Registry);
+        services.AddSingleton<ITimelineFactory>(Registry);
+        services.AddSingleton<ITimelineEntityFactory>(Registry);
+        services.AddSingleton<ITranslator>(Registry);
         var parts = new List<(Assembly Assembly, PluginContext Context)>();
         var hostAssemblyName = typeof(IServiceConfigurator).Assembly.GetName().Name;
         foreach (var file in Directory.GetFiles(AppContext.BaseDirectory, "*.dll").Order())
@@ -131,6 +157,43 @@ public class PluginHost
             .FirstOrDefault(status => status != null);
     }
 
+    /// <summary>A timeline of the source type from the factory its part registered, with the file's properties.</summary>
+    public Timeline AddTimeline(string name, string sourceTypeName, string propertiesFile)
+    {
+        var timeline = Registry.Create(sourceTypeName, sourceTypeName);
+        timeline.DisplayName = name;
+        foreach (var property in JsonDocument.Parse(File.ReadAllText(propertiesFile)).RootElement.EnumerateObject())
+        {
+            var member = timeline.GetType().GetProperty(property.Name);
+            if (member?.CanWrite == true)
+                member.SetValue(timeline, property.Value.Deserialize(member.PropertyType));
+            else
+                timeline.Properties[property.Name] = property.Value.ValueKind == JsonValueKind.String ? property.Value.GetString() : property.Value;
+        }
+        return timelines[name] = timeline;
+    }
+
+    /// <summary>The day view of a timeline for a date, from its day-view loader: the activities, or the error it reported.</summary>
+    public (Activity[] Activities, Exception Error) LoadDay(string name, DateTime date)
+    {
+        var timeline = timelines[name];
+        var day = LocalDateConverter.ToLocalDate(date);
+        TimeSpan shift = Settings.GetSnapshot().GetDayStartShift();
+        var loaded = new TaskCompletionSource<(Activity[], Exception)>();
+        Registry.DayViewLoaders[timeline.SourceTypeName].BeginLoad(new Dictionary<Timeline, object> { [timeline] = timeline.Timestamp },
+            day.AsStartDateTime(shift), day.AsEndDateTime(shift),
+            (results, error) => loaded.TrySetResult((results.GetValueOrDefault(timeline)?.Activities, error)));
+        return loaded.Task.Wait(TimeSpan.FromMinutes(2)) ? loaded.Task.Result : (null, new TimeoutException("the day view did not load"));
+    }
+
+    /// <summary>A timeline's activities from one date to another, from its activity fetcher.</summary>
+    public Activity[] Fetch(string name, DateTime from, DateTime to)
+    {
+        var timeline = timelines[name];
+        return Registry.ActivityFetchers[timeline.SourceTypeName]
+            .Enumerate(timeline, LocalDateConverter.ToLocalDate(from), LocalDateConverter.ToLocalDate(to), "", default).ToArray();
+    }
+
     public void Execute(string line)
     {
         var words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
@@ -164,12 +227,29 @@ public class PluginHost
                     Settings.Set(words[1], string.Join(' ', words.Skip(2)));
                     output.WriteLine($"{words[1]} = {Settings.GetSnapshot().Get<string>(words[1])}");
                     break;
+                case "timeline":
+                    var timeline = AddTimeline(words[1], words[2], words[3]);
+                    output.WriteLine($"timeline {timeline.DisplayName} of {timeline.SourceTypeName}");
+                    break;
+                case "day":
+                    var (activities, error) = LoadDay(words[1], ParseDate(words[2]));
+                    if (error != null)
+                        Report("day", error);
+                    else
+                        Print(activities);
+                    break;
+                case "fetch":
+                    Print(Fetch(words[1], ParseDate(words[2]), ParseDate(words[3])));
+                    break;
+                case "encrypt":
+                    output.WriteLine(PasswordProtector.Encrypt(words[1]));
+                    break;
                 default:
                     output.WriteLine(Help);
                     break;
             }
         }
-        catch (Exception ex) when (ex is IndexOutOfRangeException or FormatException)
+        catch (Exception ex) when (ex is IndexOutOfRangeException or FormatException or KeyNotFoundException)
         {
             output.WriteLine(Help);
         }
@@ -177,6 +257,16 @@ public class PluginHost
         {
             Report(words[0], ex);
         }
+    }
+
+    private static DateTime ParseDate(string date) => DateTime.ParseExact(date, "yyyy-MM-dd", CultureInfo.InvariantCulture);
+
+    private void Print(Activity[] activities)
+    {
+        foreach (var activity in activities)
+            output.WriteLine($"{activity.Group?.DisplayName} #{activity.Group?.Color & 0xFFFFFF:X6} {activity.StartTime:yyyy-MM-dd HH:mm}–{activity.EndTime:yyyy-MM-dd HH:mm} "
+                + $"{activity.DisplayName} {(activity.IsActive ? "active" : "inactive")}");
+        output.WriteLine($"{activities.Length} activities");
     }
 
     private void Report(string what, Exception ex)

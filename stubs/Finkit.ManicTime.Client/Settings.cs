@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Collections.Immutable;
 using System.ComponentModel;
 using System.Globalization;
+using Finkit.ManicTime.Shared.Time;
 
 namespace Finkit.ManicTime.Shared
 {
@@ -19,6 +20,9 @@ namespace Finkit.ManicTime.Shared.AppSettings
     public static class SettingNames
     {
         public const string IsCustomTitlePluginEnabled = "IsCustomTitlePluginEnabled";
+
+        /// <summary>How far after midnight the day starts, e.g. 06:00:00.</summary>
+        public const string DayStartOffset = "DayStartOffset";
     }
 
     public interface IGlobalAppSettingsSnapshot
@@ -27,6 +31,8 @@ namespace Finkit.ManicTime.Shared.AppSettings
         T Get<T>(string name);
 
         string DataDir();
+
+        DayStartShift GetDayStartShift();
     }
 
     /// <summary>The host's settings: named values kept as text, and the data folder.</summary>
@@ -42,6 +48,11 @@ namespace Finkit.ManicTime.Shared.AppSettings
         }
 
         public IGlobalAppSettingsSnapshot GetSnapshot() => new Snapshot(values, dataDir);
+
+        /// <summary>The host keeps snapshots per user and caches them; here there is one user and no cache.</summary>
+        public IGlobalAppSettingsSnapshot GetSnapshot(string userName, bool cached) => GetSnapshot();
+
+        public TimeSpan DayStartOffset => GetSnapshot().GetDayStartShift();
 
         public void Set(string name, string value)
         {
@@ -77,6 +88,8 @@ namespace Finkit.ManicTime.Shared.AppSettings
                     : default;
 
             public string DataDir() => dataDir;
+
+            public DayStartShift GetDayStartShift() => new(Get<TimeSpan?>(SettingNames.DayStartOffset) ?? TimeSpan.Zero);
         }
     }
 }

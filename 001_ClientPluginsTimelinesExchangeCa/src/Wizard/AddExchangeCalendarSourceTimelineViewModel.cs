@@ -244,8 +244,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
                 ExchangeCalendarTimeline timeline;
                 if (this.State.EditedTimeline == null)
                 {
-                    timeline = (ExchangeCalendarTimeline)this.timelineFactory.Create(nameof(ExchangeCalendarTimeline), nameof(ExchangeCalendarTimeline));
-                    timeline.SourceTypeName = nameof(ExchangeCalendarTimeline);
+                    timeline = (ExchangeCalendarTimeline)this.timelineFactory.Create(ExchangeCalendarPluginConstants.TimelineTypeName, ExchangeCalendarPluginConstants.SourceTypeName);
+                    timeline.SourceTypeName = ExchangeCalendarPluginConstants.SourceTypeName;
                 }
                 else
                 {
