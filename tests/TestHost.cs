@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using ClientPlugins.Timelines.ExchangeCalendar.LegacyApi;
 using ConsoleHost;
 using ManicTime.Office365Calendar;
 using Microsoft.AspNetCore.Builder;
@@ -16,10 +17,10 @@ public static class TestHost
 {
     private static readonly Lazy<PluginHost> host = new(() =>
     {
-        var services = StandInServices.Create(Path.Combine(AppContext.BaseDirectory, "data", "standins.json"), 0);
+        var services = StandInServices.Create(Path.Combine(AppContext.BaseDirectory, "data", "standins.json"), 0, 0, CertificateFile);
         services.StartAsync().Wait();
-        var address = services.Urls.First();
-        Environment.SetEnvironmentVariable(DataAccessApi.AddressSetting, address + "/graph/");
+        Environment.SetEnvironmentVariable(DataAccessApi.AddressSetting, services.Urls.First(u => u.StartsWith("http:")) + "/graph/");
+        Environment.SetEnvironmentVariable(ExchangeCalendarService.AddressSetting, services.Urls.First(u => u.StartsWith("https:")) + "/ews/exchange.asmx");
 
         var loaded = new PluginHost(TempFolder("host"), TextWriter.Null);
         loaded.Load();
@@ -27,6 +28,9 @@ public static class TestHost
     });
 
     public static PluginHost Instance => host.Value;
+
+    /// <summary>The stand-in services' HTTPS certificate, for processes started to trust it.</summary>
+    public static string CertificateFile { get; } = Path.Combine(TempFolder("services"), "certificate.pem");
 
     public static string TempFolder(string name) => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), $"plugin-tests-{name}-{Guid.NewGuid():N}")).FullName;
 

@@ -171,6 +171,10 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                         continue;
                     }
                 }
+                else if (calendarItem.End.ToClockLocalTime() <= from || calendarItem.Start.ToClockLocalTime() >= to)
+                {
+                    continue;
+                }
 
                 var sourceData = getNewActivity();
                 sourceData.SourceId = calendarItem.ItemId.Id;

@@ -1,6 +1,9 @@
 // Stand-ins for outside services (see Program.cs).
+using System;
 using System.IO;
 using System.Net;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
@@ -10,15 +13,37 @@ namespace StandIn;
 
 public static class StandInServices
 {
-    /// <summary>The services over the data file's sections, on a loopback port (0 takes a free one).</summary>
-    public static WebApplication Create(string dataFile, int httpPort)
+    /// <summary>
+    /// The services over the data file's sections, on loopback ports (0 takes a free one): plain HTTP, and HTTPS
+    /// with a certificate made for this start and written, as PEM, to certificateFile.
+    /// </summary>
+    public static WebApplication Create(string dataFile, int httpPort, int httpsPort, string certificateFile)
     {
         var data = JsonNode.Parse(File.ReadAllText(dataFile));
+        var certificate = CreateCertificate();
+        File.WriteAllText(certificateFile, certificate.ExportCertificatePem());
         var builder = WebApplication.CreateSlimBuilder();
         builder.Logging.ClearProviders();
-        builder.WebHost.ConfigureKestrel(kestrel => kestrel.Listen(IPAddress.Loopback, httpPort));
+        builder.WebHost.ConfigureKestrel(kestrel =>
+        {
+            kestrel.Listen(IPAddress.Loopback, httpPort);
+            kestrel.Listen(IPAddress.Loopback, httpsPort, listen => listen.UseHttps(certificate));
+        });
         var app = builder.Build();
         GraphStandIn.Map(app, data["graph"]);
+        EwsStandIn.Map(app, data["ews"]);
         return app;
+    }
+
+    private static X509Certificate2 CreateCertificate()
+    {
+        using var key = RSA.Create(2048);
+        var request = new CertificateRequest("CN=localhost", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        var names = new SubjectAlternativeNameBuilder();
+        names.AddIpAddress(IPAddress.Loopback);
+        names.AddDnsName("localhost");
+        request.CertificateExtensions.Add(names.Build());
+        using var certificate = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(30));
+        return X509CertificateLoader.LoadPkcs12(certificate.Export(X509ContentType.Pfx), null);
     }
 }

@@ -11,6 +11,9 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.LegacyApi;
 /// </summary>
 public class ExchangeCalendarService
 {
+    /// <summary>The setting (an environment variable) that holds the service's address.</summary>
+    public const string AddressSetting = "EXCHANGE_EWS_ADDRESS";
+
     /// <summary>
     /// Retrieves one batch of calendar appointments.
     /// </summary>
@@ -20,7 +23,7 @@ public class ExchangeCalendarService
         binding.Security.Mode = BasicHttpSecurityMode.Transport;
         binding.Security.Transport.ClientCredentialType = HttpClientCredentialType.Basic;
 
-        var address = new EndpointAddress(new Uri("https://live.ews.cyvetor.net/exchange.asmx"));
+        var address = new EndpointAddress(new Uri(Environment.GetEnvironmentVariable(AddressSetting) ?? "https://live.ews.cyvetor.net/exchange.asmx"));
         
         var client = new ExchangeServicePortTypeClient(binding, address);
         client.ClientCredentials.UserName.UserName = username;
