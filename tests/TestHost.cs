@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using ClientPlugins.Timelines.ExchangeCalendar.LegacyApi;
+using ClientPlugins.Timelines.GoogleCalendar;
 using ConsoleHost;
 using ManicTime.Office365Calendar;
 using Microsoft.AspNetCore.Builder;
@@ -21,13 +22,16 @@ public static class TestHost
         services.StartAsync().Wait();
         Environment.SetEnvironmentVariable(DataAccessApi.AddressSetting, services.Urls.First(u => u.StartsWith("http:")) + "/graph/");
         Environment.SetEnvironmentVariable(ExchangeCalendarService.AddressSetting, services.Urls.First(u => u.StartsWith("https:")) + "/ews/exchange.asmx");
+        Environment.SetEnvironmentVariable(GoogleCalendarService.AddressSetting, services.Urls.First(u => u.StartsWith("http:")) + "/google/calendar/v3/");
 
-        var loaded = new PluginHost(TempFolder("host"), TextWriter.Null);
+        var loaded = new PluginHost(DataDir, TextWriter.Null);
         loaded.Load();
         return loaded;
     });
 
     public static PluginHost Instance => host.Value;
+
+    public static string DataDir { get; } = TempFolder("host");
 
     /// <summary>The stand-in services' HTTPS certificate, for processes started to trust it.</summary>
     public static string CertificateFile { get; } = Path.Combine(TempFolder("services"), "certificate.pem");

@@ -13,15 +13,9 @@ public static class GraphStandIn
 {
     public static void Map(WebApplication app, JsonNode data)
     {
-        var graph = app.MapGroup("/graph");
-        graph.AddEndpointFilter(async (context, next) =>
-            context.HttpContext.Request.Headers.Authorization == $"Bearer {data["accessToken"]}"
-                ? await next(context)
-                : Results.Json(new { error = new { code = "InvalidAuthenticationToken", message = "Access token is empty or invalid." } }, statusCode: 401));
-
+        var graph = StandInServices.MapBearerGroup(app, "/graph", data);
         var calendars = data["calendars"].AsArray();
-        graph.MapGet("/me/calendars", (HttpRequest request) =>
-            Page(calendars.Select(calendar => calendar.DeepClone().AsObject()).Select(calendar => { calendar.Remove("events"); return (JsonNode)calendar; }), request, data));
+        graph.MapGet("/me/calendars", (HttpRequest request) => Page(StandInServices.WithoutEvents(calendars), request, data));
 
         graph.MapGet("/me/calendars/{id}/calendarView", (string id, string startDateTime, string endDateTime, HttpRequest request) =>
         {

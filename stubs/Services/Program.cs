@@ -1,5 +1,6 @@
 // Stand-ins for the outside services that the calendar plug-ins call, on loopback only, answering each request
-// from a JSON data file: Microsoft Graph under /graph/ and Exchange Web Services at /ews/exchange.asmx (HTTPS).
+// from a JSON data file: Microsoft Graph under /graph/, Google Calendar under /google/calendar/v3/ and Exchange
+// Web Services at /ews/exchange.asmx (HTTPS).
 // Usage: dotnet run --project stubs/Services -- <data file> [http port] [https port]
 // The HTTPS certificate is made at each start and written to standin-services.pem in the temp folder; a client
 // that is to trust it for a run is started with SSL_CERT_FILE naming that file.

@@ -1,12 +1,16 @@
 // Stand-ins for outside services (see Program.cs).
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Routing;
 using Microsoft.Extensions.Logging;
 
 namespace StandIn;
@@ -32,8 +36,29 @@ public static class StandInServices
         var app = builder.Build();
         GraphStandIn.Map(app, data["graph"]);
         EwsStandIn.Map(app, data["ews"]);
+        GoogleStandIn.Map(app, data["google"]);
         return app;
     }
+
+    /// <summary>Endpoints under the prefix that refuse a request without the data's bearer token.</summary>
+    internal static RouteGroupBuilder MapBearerGroup(WebApplication app, string prefix, JsonNode data)
+    {
+        var group = app.MapGroup(prefix);
+        group.AddEndpointFilter(async (context, next) =>
+            context.HttpContext.Request.Headers.Authorization == $"Bearer {data["accessToken"]}"
+                ? await next(context)
+                : Results.Json(new { error = new { code = 401, message = "The access token is missing or not valid." } }, statusCode: 401));
+        return group;
+    }
+
+    /// <summary>The data's calendars as listed, without their events.</summary>
+    internal static IEnumerable<JsonNode> WithoutEvents(JsonArray calendars) =>
+        calendars.Select(calendar =>
+        {
+            var listed = calendar.DeepClone().AsObject();
+            listed.Remove("events");
+            return (JsonNode)listed;
+        });
 
     private static X509Certificate2 CreateCertificate()
     {

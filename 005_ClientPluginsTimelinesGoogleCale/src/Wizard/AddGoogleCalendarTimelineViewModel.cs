@@ -221,9 +221,9 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 					return false;
 				}
 
-				timeline = (GoogleCalendarTimeline)timelineFactory.Create(TimelineTypes.GoogleCalendar, TimelineTypes.GoogleCalendarCategory);
+				timeline = (GoogleCalendarTimeline)timelineFactory.Create(GoogleCalendarPlugin.TimelineTypeName, GoogleCalendarPlugin.SourceTypeName);
 				timeline.SourceAddress = "";
-				timeline.SourceTypeName = TimelineTypes.GoogleCalendar;
+				timeline.SourceTypeName = GoogleCalendarPlugin.SourceTypeName;
 				timeline.TimelineKey = googleProfileKey;
 			}
 			else

@@ -1,0 +1,33 @@
+using System;
+
+namespace ManicTime.GoogleCalendar
+{
+	/// <summary>A calendar's events, with the calendar's id, title and colour.</summary>
+	public class GoogleCalendarEvents
+	{
+		public string Id { get; set; }
+
+		public string Title { get; set; }
+
+		public int Color { get; set; }
+
+		public GoogleCalendarEvent[] CalendarEvents { get; set; }
+	}
+
+	public class GoogleCalendarEvent
+	{
+		public string Id { get; set; }
+
+		public string Summary { get; set; }
+
+		public string Location { get; set; }
+
+		public string Description { get; set; }
+
+		public bool IsAllDay { get; set; }
+
+		public DateTimeOffset StartTime { get; set; }
+
+		public DateTimeOffset EndTime { get; set; }
+	}
+}
