@@ -1,6 +1,4 @@
 using Finkit.ManicTime.Client.Plugins;
-using Finkit.ManicTime.Client.Plugins.TimelineEditor;
-using Finkit.ManicTime.Client.Localization;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.DayStartShifting;
@@ -8,12 +6,9 @@ using Finkit.ManicTime.Shared.Time;
 using Finkit.ManicTime.Plugins;
 using System.Collections.Generic;
 using System.Linq;
-using Finkit.ManicTime.Client.Plugins.Ingestors;
 using Finkit.ManicTime.Plugins.Groups;
-using Finkit.ManicTime.Plugins.Timespans;
 using Finkit.ManicTime.Shared.Helpers;
 using Finkit.ManicTime.Common;
-using Finkit.ManicTime.Client.Controls;
 using Finkit.ManicTime.Shared.Logging;
 using Finkit.ManicTime.Shared.AppSettings;
 namespace ClientPlugins.Timelines.OutlookCalendar

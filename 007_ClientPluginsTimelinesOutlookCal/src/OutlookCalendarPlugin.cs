@@ -1,7 +1,13 @@
-using Oblatix.ManicTime.Common;
-using Oblatix.ManicTime.Plugins;
-using Oblatix.ManicTime.Plugins.Timelines;
-using Oblatix.ManicTime.Shared.Plugins;
+using System;
+using ClientPlugins.Timelines.OutlookCalendar.Wizard;
+using Finkit.ManicTime.Client;
+using Finkit.ManicTime.Client.Plugins;
+using Finkit.ManicTime.Common;
+using Finkit.ManicTime.Plugins;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Shared.Plugins;
+using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
 
 namespace ClientPlugins.Timelines.OutlookCalendar;
 
@@ -11,4 +17,37 @@ public class OutlookCalendarPlugin
 	public const string SourceTypeName = "ManicTime/OutlookCalendar";
 	public const string TimelineTypeName = "ManicTime/OutlookCalendar";
 	private const string nameId = "ManicTime.Plugin.OutlookCalendar.Name";
+
+	public OutlookCalendarPlugin(
+		ITranslator translator,
+		ITimelineTypeRegistry timelineTypeRegistry,
+		ISourceTypeRegistry sourceTypeRegistry,
+		PluginContext pluginContext,
+		OutlookCalendarDayViewLoader loader,
+		Func<AddOutlookCalendarSourceTimelineViewModel> createAddOutlookCalendarSourceTimelineViewModel,
+		OutlookCalendarActivityFetcher outlookCalendarActivityFetcher)
+	{
+		TimelineType timelineType = null;
+
+		timelineTypeRegistry.RegisterTimelineFactory(
+			SourceTypeName,
+			() => new OutlookCalendarTimeline(
+				timelineType,
+				TimelineTypeName,
+				SourceTypeName,
+				timeline => timeline.TimelineType.GetDefaultDisplayName()));
+
+		timelineTypeRegistry.RegisterTimeline(
+			timelineType = new TimelineType(pluginContext.Spec, SourceTypeName, () => translator.GetTranslation(nameId))
+				.WithAllowMultipleInstances(true));
+
+		timelineTypeRegistry.RegisterTimelineEntityFactory(SourceTypeName, () => new SingleGroupActivity());
+
+		sourceTypeRegistry.RegisterSourceType(new SourceType(SourceTypeName, () => translator.GetTranslation(nameId), 9)
+			.WithHelpTopic(WebTopics.HelpAddOutlookTimeline));
+
+		sourceTypeRegistry.RegisterAddTimelineViewModelFactory(SourceTypeName, () => createAddOutlookCalendarSourceTimelineViewModel());
+		sourceTypeRegistry.RegisterDayViewLoader(SourceTypeName, loader);
+		sourceTypeRegistry.RegisterActivityFetcher(SourceTypeName, outlookCalendarActivityFetcher);
+	}
 }

@@ -1,4 +1,5 @@
-using Oblatix.ManicTime.Common;
+using ClientPlugins.Timelines.OutlookCalendar.Wizard;
+using Finkit.ManicTime.Common;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace ClientPlugins.Timelines.OutlookCalendar;
@@ -9,5 +10,6 @@ public class OutlookCalendarPluginServiceConfigurator : ManicTime.IServiceConfig
 	{
 		services.AddSingleton<OutlookCalendarDayViewLoader>();
 		services.AddSingleton<OutlookCalendarActivityFetcher>();
+		services.AddTransient<AddOutlookCalendarSourceTimelineViewModel>();
 	}
 }

@@ -27,6 +27,16 @@ namespace Finkit.ManicTime.Shared.Helpers
         public static int ToRgb(this string hex) => ToArgb(hex) | unchecked((int)0xFF000000);
     }
 
+    public static class RandomColorGenerator
+    {
+        /// <summary>A colour that looks random but is always the same for the same name.</summary>
+        public static int GetRandomColor(string name)
+        {
+            var hash = MD5.HashData(Encoding.UTF8.GetBytes(name ?? ""));
+            return ColorHelper.RgbValuesToColor(64 + hash[0] % 160, 64 + hash[1] % 160, 64 + hash[2] % 160);
+        }
+    }
+
     public static class ThreadHelper
     {
         public static void QueueUserWorkItem(Action work) => ThreadPool.QueueUserWorkItem(_ => work());

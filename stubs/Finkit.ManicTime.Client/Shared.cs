@@ -144,6 +144,8 @@ namespace Finkit.ManicTime.Shared.TimeProviders
     {
         public static Clock System { get; } = new Clock();
 
+        public static DateTime Now() => DateTime.Now;
+
         public DateTime DateTimeToday() => DateTime.Today;
     }
 }

@@ -1,13 +1,7 @@
 using ClientPlugins.Timelines.OutlookCalendar;
-using Oblatix.ManicTime.Client.Main.Views;
-using Oblatix.ManicTime.Client.Timelines.Views.SourceTimeline;
-using Oblatix.ManicTime.Client.UiCommands;
-using Oblatix.ManicTime.Common;
-using Oblatix.ManicTime.Common.Wpf;
-using Oblatix.ManicTime.Frontend.Main.Views;
-using Oblatix.ManicTime.Plugins.Timelines;
-using ManicTime.Common.Extensions;
-using ManicTime.Common.Localization;
+using Finkit.ManicTime.Client.Main.Views;
+using Finkit.ManicTime.Common;
+using Finkit.ManicTime.Plugins.Timelines;
 using System.Windows.Interop;
 using System.Windows.Markup;
 
