@@ -49,7 +49,7 @@ namespace Finkit.ManicTime.Shared.AppSettings
 
         public IGlobalAppSettingsSnapshot GetSnapshot() => new Snapshot(values, dataDir);
 
-        /// <summary>The host keeps snapshots per user and caches them; here there is one user and no cache.</summary>
+        /// <summary>The stand-in holds one set of settings, so the arguments change nothing.</summary>
         public IGlobalAppSettingsSnapshot GetSnapshot(string userName, bool cached) => GetSnapshot();
 
         public TimeSpan DayStartOffset => GetSnapshot().GetDayStartShift();
