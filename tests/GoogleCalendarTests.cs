@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using ConsoleHost;
 using ClientPlugins.Timelines.GoogleCalendar;
 using Finkit.ManicTime.Plugins.Activities;
 using Google.Apis.Auth.OAuth2.Responses;
@@ -20,8 +21,7 @@ public class GoogleCalendarTests
 
     private static string Timeline() => TestHost.AddTimeline(GoogleCalendarPlugin.SourceTypeName, "{\"TimelineKey\":\"K\",\"CalendarsToShow\":[\"personal\",\"team\"]}");
 
-    private static string[] Lines(Activity[] activities) =>
-        activities.Select(a => $"{a.Group.DisplayName} #{a.Group.Color & 0xFFFFFF:X6} {a.StartTime:MM-dd HH:mm}-{a.EndTime:MM-dd HH:mm} {a.DisplayName} {a.IsActive}").ToArray();
+    private static string[] Lines(Activity[] activities) => activities.Select(PluginHost.Describe).ToArray();
 
     private static string[] Day(int day)
     {
@@ -35,8 +35,8 @@ public class GoogleCalendarTests
     {
         var lines = Day(2);
 
-        Assert.Contains("Personal #9A9CFF 03-02 14:00-03-02 15:00 Dentist (Main St) True", lines);
-        Assert.Contains("Team #16A765 03-02 00:00-03-02 23:59 Conference False", lines);
+        Assert.Contains("Personal #9A9CFF 2026-03-02 14:00–2026-03-02 15:00 Dentist (Main St) active", lines);
+        Assert.Contains("Team #16A765 2026-03-02 00:00–2026-03-02 23:59 Conference inactive", lines);
         Assert.DoesNotContain(lines, line => line.Contains("Gym"));
     }
 
@@ -45,9 +45,9 @@ public class GoogleCalendarTests
     {
         var lines = Lines(TestHost.Instance.Fetch(Timeline(), new DateTime(2026, 3, 1), new DateTime(2026, 3, 3)));
 
-        Assert.Equal("Personal #9A9CFF 03-03 18:00-03-03 19:00 Gym True", lines[0]);
-        Assert.Contains("Personal #9A9CFF 03-02 14:00-03-02 15:00 Dentist (Main St) True", lines);
-        Assert.Equal("Team #16A765 03-01 00:00-03-01 23:59 Trip False", lines[^1]);
+        Assert.Equal("Personal #9A9CFF 2026-03-03 18:00–2026-03-03 19:00 Gym active", lines[0]);
+        Assert.Contains("Personal #9A9CFF 2026-03-02 14:00–2026-03-02 15:00 Dentist (Main St) active", lines);
+        Assert.Equal("Team #16A765 2026-03-01 00:00–2026-03-01 23:59 Trip inactive", lines[^1]);
     }
 
     [Fact]
@@ -55,9 +55,9 @@ public class GoogleCalendarTests
     {
         // An event over midnight is clipped to each day; an all-day event shows on the day it starts only.
         var second = Day(2);
-        Assert.Contains("Personal #9A9CFF 03-02 22:00-03-02 23:59 Night shift True", second);
+        Assert.Contains("Personal #9A9CFF 2026-03-02 22:00–2026-03-02 23:59 Night shift active", second);
         Assert.DoesNotContain(second, line => line.Contains("Trip"));
-        Assert.Contains("Personal #9A9CFF 03-03 00:00-03-03 02:00 Night shift True", Day(3));
-        Assert.Contains("Team #16A765 03-01 00:00-03-01 23:59 Trip False", Day(1));
+        Assert.Contains("Personal #9A9CFF 2026-03-03 00:00–2026-03-03 02:00 Night shift active", Day(3));
+        Assert.Contains("Team #16A765 2026-03-01 00:00–2026-03-01 23:59 Trip inactive", Day(1));
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using ConsoleHost;
 using ClientPlugins.Timelines.ExchangeCalendar;
 using Finkit.ManicTime.Plugins.Activities;
 using Xunit;
@@ -15,8 +16,7 @@ public class Office365CalendarTests
 
     private static string BothCalendars() => Timeline("{" + Token + ",\"SelectedCalendars\":[\"work\",\"family\"]}");
 
-    private static string[] Lines(Activity[] activities) =>
-        activities.Select(a => $"{a.Group.DisplayName} #{a.Group.Color & 0xFFFFFF:X6} {a.StartTime:MM-dd HH:mm}-{a.EndTime:MM-dd HH:mm} {a.DisplayName} {a.IsActive}").ToArray();
+    private static string[] Lines(Activity[] activities) => activities.Select(PluginHost.Describe).ToArray();
 
     [Fact]
     public void DayViewShowsEachSelectedCalendarsEvents()
@@ -25,8 +25,8 @@ public class Office365CalendarTests
 
         Assert.Null(error);
         var lines = Lines(activities);
-        Assert.Contains("Work #FF8C00 03-02 09:00-03-02 10:30 Standup (Room 1) True", lines);
-        Assert.Contains("Family #2E7D32 03-02 00:00-03-02 23:59 Holiday (Home) False", lines);
+        Assert.Contains("Work #FF8C00 2026-03-02 09:00–2026-03-02 10:30 Standup (Room 1) active", lines);
+        Assert.Contains("Family #2E7D32 2026-03-02 00:00–2026-03-02 23:59 Holiday (Home) inactive", lines);
         Assert.DoesNotContain(lines, line => line.Contains("Next day") || line.Contains("Trip"));
     }
 
@@ -35,9 +35,9 @@ public class Office365CalendarTests
     {
         var lines = Lines(TestHost.Instance.Fetch(BothCalendars(), new DateTime(2026, 3, 1), new DateTime(2026, 3, 3)));
 
-        Assert.Contains("Work #FF8C00 03-02 09:00-03-02 10:30 Standup (Room 1) True", lines);
-        Assert.Contains("Family #2E7D32 03-02 00:00-03-03 00:00 Holiday (Home) False", lines);
-        Assert.Contains("Work #FF8C00 03-03 10:00-03-03 11:00 Next day True", lines);
+        Assert.Contains("Work #FF8C00 2026-03-02 09:00–2026-03-02 10:30 Standup (Room 1) active", lines);
+        Assert.Contains("Family #2E7D32 2026-03-02 00:00–2026-03-03 00:00 Holiday (Home) inactive", lines);
+        Assert.Contains("Work #FF8C00 2026-03-03 10:00–2026-03-03 11:00 Next day active", lines);
         Assert.DoesNotContain(lines, line => line.Contains("Far"));
     }
 
@@ -48,7 +48,7 @@ public class Office365CalendarTests
         // an event running past the day is clipped to the day's last moment.
         var (activities, error) = TestHost.Instance.LoadDay(Timeline("{" + Token + "}"), March2);
         Assert.Null(error);
-        Assert.Equal(new[] { "Calendar #E6E6E6 03-02 09:00-03-02 10:30 Standup (Room 1) True", "Calendar #E6E6E6 03-02 23:00-03-02 23:59 Late call True" }, Lines(activities));
+        Assert.Equal(new[] { "Calendar #E6E6E6 2026-03-02 09:00–2026-03-02 10:30 Standup (Room 1) active", "Calendar #E6E6E6 2026-03-02 23:00–2026-03-02 23:59 Late call active" }, Lines(activities));
         Assert.Equal(March2.AddDays(1).AddTicks(-1), activities[1].EndTime);
 
         // A timeline with no token and no legacy password is refused.

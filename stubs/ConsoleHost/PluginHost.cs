@@ -68,7 +68,7 @@ public class PluginHost
         services.AddSingleton<ITimelineFactory>(Registry);
         services.AddSingleton<ITimelineEntityFactory>(Registry);
         services.AddSingleton<ITranslator>(Registry);
-        var parts = new List<(Assembly Assembly, PluginContext Context)>();
+        var parts = new List<(Assembly Assembly, Type[] Types, PluginContext Context)>();
         var hostAssemblyName = typeof(IServiceConfigurator).Assembly.GetName().Name;
         foreach (var file in Directory.GetFiles(AppContext.BaseDirectory, "*.dll").Order())
         {
@@ -83,7 +83,8 @@ public class PluginHost
             }
             if (!assembly.GetReferencedAssemblies().Any(a => a.Name == hostAssemblyName))
                 continue;
-            var configurators = LoadableTypes(assembly).Where(t => typeof(IServiceConfigurator).IsAssignableFrom(t) && t.IsClass && !t.IsAbstract).ToArray();
+            var types = LoadableTypes(assembly);
+            var configurators = types.Where(t => typeof(IServiceConfigurator).IsAssignableFrom(t) && t.IsClass && !t.IsAbstract).ToArray();
             if (configurators.Length == 0)
                 continue;
             var name = assembly.GetName().Name;
@@ -101,7 +102,7 @@ public class PluginHost
                 }
                 foreach (var descriptor in partServices)
                     services.Add(descriptor);
-                parts.Add((assembly, context));
+                parts.Add((assembly, types, context));
             }
             catch (Exception ex)
             {
@@ -111,9 +112,9 @@ public class PluginHost
 
         var provider = new FuncServiceProvider(services.BuildServiceProvider());
         Services = provider;
-        foreach (var (assembly, context) in parts)
+        foreach (var (assembly, types, context) in parts)
         {
-            foreach (var type in LoadableTypes(assembly).Where(t => t.GetCustomAttribute<PluginAttribute>() != null))
+            foreach (var type in types.Where(t => t.GetCustomAttribute<PluginAttribute>() != null))
             {
                 try
                 {
@@ -264,10 +265,14 @@ public class PluginHost
     private void Print(Activity[] activities)
     {
         foreach (var activity in activities)
-            output.WriteLine($"{activity.Group?.DisplayName} #{activity.Group?.Color & 0xFFFFFF:X6} {activity.StartTime:yyyy-MM-dd HH:mm}–{activity.EndTime:yyyy-MM-dd HH:mm} "
-                + $"{activity.DisplayName} {(activity.IsActive ? "active" : "inactive")}");
+            output.WriteLine(Describe(activity));
         output.WriteLine($"{activities.Length} activities");
     }
+
+    /// <summary>An activity as the host prints it: group and its colour, start–end, name, active or not.</summary>
+    public static string Describe(Activity activity) =>
+        $"{activity.Group?.DisplayName} #{activity.Group?.Color & 0xFFFFFF:X6} {activity.StartTime:yyyy-MM-dd HH:mm}–{activity.EndTime:yyyy-MM-dd HH:mm} "
+        + $"{activity.DisplayName} {(activity.IsActive ? "active" : "inactive")}";
 
     private void Report(string what, Exception ex)
     {
@@ -284,7 +289,7 @@ public class PluginHost
             json.TryGetProperty("IsSelected", out var selected) ? selected.GetBoolean() : null,
             json.TryGetProperty("Children", out var children) ? children.EnumerateArray().Select(ReadElement).ToArray() : Array.Empty<AutomationElement>());
 
-    private static IEnumerable<Type> LoadableTypes(Assembly assembly)
+    private static Type[] LoadableTypes(Assembly assembly)
     {
         try
         {
@@ -292,7 +297,7 @@ public class PluginHost
         }
         catch (ReflectionTypeLoadException ex)
         {
-            return ex.Types.Where(t => t != null);
+            return ex.Types.Where(t => t != null).ToArray();
         }
     }
 
