@@ -68,7 +68,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                     clientApplicationBuilder.UserTokenCache.SetAfterAccess(CacheChanged);
                     AuthenticationResult authenticationResult = await clientApplicationBuilder
                         .AcquireTokenSilent(AuthenticationConstants.GraphScopes, accounts.FirstOrDefault())
-                        .ExecuteAsync();
+                        .ExecuteAsync(cancellationToken);
 
                     globalCredentials.SetGlobalCredentials(authenticationResult, cacheBytes, IdentityFormat);
                 }

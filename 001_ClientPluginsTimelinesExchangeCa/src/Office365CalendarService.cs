@@ -131,10 +131,10 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             timeline.ValidUntilUtc = SharedDateTimeHelper.FormatIso8601(office365Credentials.ValidUntilUtc);
             timeline.SerializedTokenCache =
                 office365Credentials.SerializedTokenCache.Select( a => ( int )a ).ToArray();
+            timeline.SerializedTokenCacheFormat = office365Credentials.SerializedTokenCacheFormat;
 
             var savedTimeline = timelinesMessageClient.SaveTimeline( timeline, CancellationToken.None ).Result;
             timeline.Timestamp = savedTimeline.Timestamp;
-            timeline.SerializedTokenCacheFormat = office365Credentials.SerializedTokenCacheFormat;
         }
     }
 }

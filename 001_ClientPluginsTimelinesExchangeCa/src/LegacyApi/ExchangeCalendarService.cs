@@ -37,7 +37,17 @@ public class ExchangeCalendarService
             MaxEntriesReturnedSpecified = true
         };
 
-        return FindCalendarItems(client, calendarView);
+        try
+        {
+            var items = FindCalendarItems(client, calendarView);
+            client.Close();
+            return items;
+        }
+        catch
+        {
+            client.Abort();
+            throw;
+        }
     }
 
     private static IEnumerable<CalendarItemType> FindCalendarItems(ExchangeServicePortTypeClient client, CalendarViewType calendarView)
