@@ -53,10 +53,10 @@ public class GoogleCalendarTests
     [Fact]
     public void AllDayAndClippingRules()
     {
-        // An event over midnight is clipped to each day; an all-day event shows on the day it starts only.
+        // An event over midnight is clipped to each day; an all-day event shows on each day it spans.
         var second = Day(2);
         Assert.Contains("Personal #9A9CFF 2026-03-02 22:00–2026-03-02 23:59 Night shift active", second);
-        Assert.DoesNotContain(second, line => line.Contains("Trip"));
+        Assert.Contains("Team #16A765 2026-03-02 00:00–2026-03-02 23:59 Trip inactive", second);
         Assert.Contains("Personal #9A9CFF 2026-03-03 00:00–2026-03-03 02:00 Night shift active", Day(3));
         Assert.Contains("Team #16A765 2026-03-01 00:00–2026-03-01 23:59 Trip inactive", Day(1));
     }

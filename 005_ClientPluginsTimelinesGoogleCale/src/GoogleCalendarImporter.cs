@@ -40,7 +40,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
                         var endTime = calendarEvent.EndTime;
 
                         if ((endTime.DateTime.FromUnshiftedDateTime() > from.AsStartDate((TimeSpan)dayStartShift)) &&
-                            !(calendarEvent.StartTime.DateTime.FromUnshiftedDateTime() < to.AsStartDate((TimeSpan)dayStartShift)))
+                            (calendarEvent.StartTime.DateTime.FromUnshiftedDateTime() <= to.AsStartDate((TimeSpan)dayStartShift)))
                         {
                             return true;
                         }
