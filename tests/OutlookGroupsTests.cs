@@ -1,4 +1,5 @@
 using System;
+using System.Drawing;
 using ClientPlugins.Timelines.OutlookCalendar;
 using Finkit.ManicTime.Plugins.Groups;
 using Xunit;
@@ -32,5 +33,15 @@ public class OutlookGroupsTests
 
         Assert.Equal(unchecked((int)0xFF1E88E5), OutlookGroups.MapOutlookColorToColor(7));
         Assert.Throws<ArgumentOutOfRangeException>(() => OutlookGroups.MapOutlookColorToColor(26));
+
+        // Each dark category colour is its colour, darker.
+        foreach (var (light, dark) in new[] { (0, 15), (1, 16), (3, 18), (4, 19), (5, 20), (6, 21), (7, 22), (8, 23), (9, 24) })
+        {
+            var colour = Color.FromArgb(OutlookGroups.MapOutlookColorToColor(light));
+            var darker = Color.FromArgb(OutlookGroups.MapOutlookColorToColor(dark));
+            Assert.InRange(darker.GetHue(), colour.GetHue() - 2, colour.GetHue() + 2);
+            Assert.InRange(darker.GetBrightness(), 0.1, colour.GetBrightness());
+            Assert.True(darker.GetSaturation() > 0.3);
+        }
     }
 }

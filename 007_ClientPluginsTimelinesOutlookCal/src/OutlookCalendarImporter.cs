@@ -190,6 +190,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                         Marshal.ReleaseComObject(currentItem);
                         currentItem = InvokeMember(filteredCalendarItems, "GetNext", System.Reflection.BindingFlags.InvokeMethod);
                     }
+                    Marshal.ReleaseComObject(filteredCalendarItems);
                     Marshal.ReleaseComObject(calendarItems);
                     Marshal.ReleaseComObject(calendarFolder);
                 }
@@ -220,7 +221,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                     throw new InvalidOperationException("Outlook is not installed on this machine.");
                 }
                 outlookApp = Activator.CreateInstance(outLookType);
-                object outLookNamespace = InvokeMember(outlookApp, "GetNamespace", System.Reflection.BindingFlags.GetProperty);
+                object outLookNamespace = InvokeMember(outlookApp, "GetNamespace", System.Reflection.BindingFlags.InvokeMethod, "MAPI");
                 object profiles = InvokeMember(outLookNamespace, "Folders", System.Reflection.BindingFlags.GetProperty);
 
                 var result = new List<OutlookCalendarFolder>();

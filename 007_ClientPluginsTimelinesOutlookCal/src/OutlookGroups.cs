@@ -71,27 +71,27 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                 case 14:  // Black
                     return ColorHelper.RgbValuesToColor(41, 41, 41);
                 case 15:  // Dark Red
-                    return ColorHelper.RgbValuesToColor(42, 42, 42);
+                    return ColorHelper.RgbValuesToColor(137, 34, 32);
                 case 16:  // Dark Orange
-                    return ColorHelper.RgbValuesToColor(43, 44, 45);
+                    return ColorHelper.RgbValuesToColor(151, 84, 0);
                 case 17:  // Dark Peach
                     return ColorHelper.RgbValuesToColor(230, 190, 101);
                 case 18:  // Dark Yellow
-                    return ColorHelper.RgbValuesToColor(48, 49, 50);
+                    return ColorHelper.RgbValuesToColor(153, 116, 4);
                 case 19:  // Dark Green
-                    return ColorHelper.RgbValuesToColor(51, 52, 3);
+                    return ColorHelper.RgbValuesToColor(40, 96, 43);
                 case 20:  // Dark Teal
-                    return ColorHelper.RgbValuesToColor(53, 15, 54);
+                    return ColorHelper.RgbValuesToColor(0, 103, 116);
                 case 21:  // Dark Olive
-                    return ColorHelper.RgbValuesToColor(55, 56, 57);
+                    return ColorHelper.RgbValuesToColor(0, 82, 74);
                 case 22:  // Dark Blue
-                    return ColorHelper.RgbValuesToColor(58, 59, 60);
+                    return ColorHelper.RgbValuesToColor(18, 82, 137);
                 case 23:  // Dark Purple
-                    return ColorHelper.RgbValuesToColor(61, 62, 63);
+                    return ColorHelper.RgbValuesToColor(74, 46, 153);
                 case 24:  // Dark Maroon
-                    return ColorHelper.RgbValuesToColor(64, 65, 66);
+                    return ColorHelper.RgbValuesToColor(138, 74, 69);
                 case 25:  // Dark Steel
-                    return ColorHelper.RgbValuesToColor(67, 68, 37);
+                    return ColorHelper.RgbValuesToColor(63, 103, 126);
                 default:
                     throw new ArgumentOutOfRangeException("outlookColor");
             }
