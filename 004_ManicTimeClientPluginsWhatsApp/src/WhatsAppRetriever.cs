@@ -113,9 +113,9 @@ namespace ManicTime.Client.Plugins.WhatsApp
 			};
 		}
 
-		private string GetChatName(nint process)
+		private string GetChatName(nint windowHandle)
 		{
-			var parentElement = messagePath.GetElement(process);
+			var parentElement = messagePath.GetElement(windowHandle);
 
 			return GetValue(parentElement);
 		}
@@ -127,22 +127,21 @@ namespace ManicTime.Client.Plugins.WhatsApp
 				return null;
 			}
 
-			var enumValue = TreeWalker.RawViewWalker;
+			var walker = TreeWalker.RawViewWalker;
 
-			var parentElement = enumValue.GetFirstChild(automationElement);
+			var childElement = walker.GetFirstChild(automationElement);
 
 			string result = null;
-			while (parentElement != null)
+			while (childElement != null)
 			{
-				AutomationElement.AutomationElementInformation information = parentElement.Current;
-				var content = information.Name;
+				var content = childElement.Current.Name;
 
 				if (!string.IsNullOrEmpty(content))
 				{
 					result += content;
 				}
 
-				parentElement = enumValue.GetNextSibling(parentElement);
+				childElement = walker.GetNextSibling(childElement);
 			}
 
 			return result;
