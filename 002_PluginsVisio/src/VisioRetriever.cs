@@ -1,15 +1,16 @@
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
 using System.Runtime.InteropServices;
 using Finkit.ManicTime.Common.Win32.COM;
+using ManicTime.Client.Tracker.Win.EventTracking.Publishers.ApplicationTracking.Handlers.DocumentTracking;
 
 namespace Plugins.Visio;
 
 [DocumentRetreiver(DocumentCacheOption = DocumentCacheOption.ByApplication)]
-public class VisioRetriever : ManicTime.Client.Tracker.Win.EventTracking.Publishers.ApplicationTracking.Handlers.DocumentTracking.DocumentRetreiverBase
+public class VisioRetriever : DocumentRetreiverBase
 {
     private const uint ServerCallRetryLater = 2147549450u;
 
-    protected override bool CheckForProcess(ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking.ApplicationInfo application)
+    protected override bool CheckForProcess(ApplicationInfo application)
     {
         return string.Equals(application.ProcessName, "VISIO", StringComparison.CurrentCultureIgnoreCase);
     }
