@@ -11,7 +11,7 @@ public partial class IllustratorRetriever
 		{
 			return ReflectionDynamicWrapperExtension.AsReflectionDynamicWrapper(document).FullName;
 		}
-		catch (System.Exception exception) when (!IsRpcError(exception))
+		catch (System.Exception exception) when (!IsServerCallRetryLater(exception))
 		{
 			return null;
 		}

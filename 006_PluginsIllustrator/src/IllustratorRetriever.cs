@@ -11,7 +11,7 @@ namespace Plugins.Illustrator;
 [DocumentRetreiver(DocumentCacheOption = DocumentCacheOption.DerivedFrom)]
 public partial class IllustratorRetriever : DocumentRetreiverBase
 {
-	private const uint RpcErrorCode = 2147549450u;
+	private const uint ServerCallRetryLater = 2147549450u;
 
 	private readonly Dictionary<string, DocumentInfo> _documentsByProcess = new();
 
@@ -57,12 +57,12 @@ public partial class IllustratorRetriever : DocumentRetreiverBase
 		}
 	}
 
-	private static bool IsRpcError(System.Exception exception)
+	private static bool IsServerCallRetryLater(System.Exception exception)
 	{
 		var comException = exception as COMException
 			?? (exception as System.Reflection.TargetInvocationException)?.InnerException as COMException;
 
-		return comException != null && comException.ErrorCode == unchecked((int)RpcErrorCode);
+		return comException != null && comException.ErrorCode == unchecked((int)ServerCallRetryLater);
 	}
 
 	private static string GetComMonikerName(ApplicationInfo application)
