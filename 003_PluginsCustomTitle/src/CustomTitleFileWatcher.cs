@@ -20,9 +20,9 @@ namespace Plugins.CustomTitle
         public CustomTitleFileWatcher(string path)
         {
             this._fullPath = path;
-            _directoryWatcherSubPath = System.IO.Path.GetDirectoryName(path);
-            _directoryWatcherSubSubPath = System.IO.Path.GetDirectoryName(_directoryWatcherSubPath);
-            _directoryWatcherFilter = System.IO.Path.GetFileName(path);
+            _directoryWatcherSubPath = Path.GetDirectoryName(path);
+            _directoryWatcherSubSubPath = Path.GetDirectoryName(_directoryWatcherSubPath);
+            _directoryWatcherFilter = Path.GetFileName(path);
         }
 
         public void Start()

@@ -18,10 +18,8 @@ public class CustomTitlePluginServiceConfigurator: IServiceConfigurator
     public void ConfigureServices(IServiceCollection services)
     {
         JumpListRecentFileRetriever jumpListRecentFileRetriever = new();
-        CustomTitleRetreiver? retreiver = null;
-
         services.AddSingleton<JumpListRecentFileRetriever>(jumpListRecentFileRetriever);
-        retreiver = new CustomTitleRetreiver(pluginContext.AssemblyDir, pluginContext.ContentDir, jumpListRecentFileRetriever);
+        var retreiver = new CustomTitleRetreiver(pluginContext.AssemblyDir, pluginContext.ContentDir, jumpListRecentFileRetriever);
         services.AddSingleton<CustomTitleRetreiver>(retreiver);
         services.AddSingleton<IDocumentRetreiver>(retreiver);
     }

@@ -7,6 +7,7 @@ using System.Text;
 using System.Threading;
 using Finkit.ManicTime.Shared;
 using Finkit.ManicTime.Shared.Logging;
+using Finkit.ManicTime.Shared.TimeProviders;
 using JumpList.Automatic;
 public class JumpListRecentFileRetriever
 {
@@ -203,11 +204,11 @@ public class JumpListRecentFileRetriever
 	}
 	bool IsExpired(AutomaticDestinationWithTimestamp destination)
 	{
-		return destination.Timestamp < Finkit.ManicTime.Shared.TimeProviders.Clock.System.DateTimeToday().Subtract(_maxAge);
+		return destination.Timestamp < Clock.System.DateTimeToday().Subtract(_maxAge);
 	}
 	bool IsRelevant(RecentFileEntry entry)
 	{
-		if (entry.Timestamp > Finkit.ManicTime.Shared.TimeProviders.Clock.System.DateTimeToday().Subtract(_maxAge))
+		if (entry.Timestamp > Clock.System.DateTimeToday().Subtract(_maxAge))
 		{
 			return (MemoryExtensions.Contains((ReadOnlySpan<string>)_excludedAppIds, entry.AppId) ? 1 : 0) == Codes.fz(0);
 		}

@@ -13,23 +13,23 @@ namespace Plugins.CustomTitle
 {
 	public class RecentFileCache
 	{
-		WindowDocumentCache fg;
+		WindowDocumentCache cachedDocument;
 		public int _retryCount;
 		public void Cache(ApplicationInfo applicationInfo, DocumentInfo documentInfo)
 		{
-			fg = new WindowDocumentCache(applicationInfo, documentInfo, (DocumentCacheOption)Codes.fz(4));
+			cachedDocument = new WindowDocumentCache(applicationInfo, documentInfo, (DocumentCacheOption)Codes.fz(4));
 		}
 		public DocumentInfo GetOrClearFromCache(ApplicationInfo applicationInfo)
 		{
-			if (fg is null)
+			if (cachedDocument is null)
 			{
 				return null;
 			}
-			if (fg.IsCacheValidFor(applicationInfo))
+			if (cachedDocument.IsCacheValidFor(applicationInfo))
 			{
-				return fg.Document;
+				return cachedDocument.Document;
 			}
-			fg = null;
+			cachedDocument = null;
 			_retryCount = Codes.fz(0);
 			return null;
 		}
@@ -37,7 +37,7 @@ namespace Plugins.CustomTitle
 		{
 			if (incrementCounter)
 			{
-				fg = null;
+				cachedDocument = null;
 				_retryCount += Codes.fz(1);
 			}
 			return _retryCount > Codes.fz(7);
