@@ -21,29 +21,26 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         readonly ITimelineEntityFactory timelineEntityFactory;
 	    private readonly Office365Credentials m_credentials;
         private readonly Office365CalendarService m_office365CalenderService;
-        private readonly IPE panel;
+        private readonly IPE passwordProtector;
         private readonly GlobalAppSettings globalAppSettings;
 
         #endregion
 
         public ExchangeCalendarActivityFetcher(ITimelineEntityFactory timelineEntityFactory,
             Office365Credentials credentials,
-            Office365CalendarService office365CalenderService, IPE iIpe,
+            Office365CalendarService office365CalenderService, IPE passwordProtector,
             GlobalAppSettings globalAppSettings)
         {
             this.timelineEntityFactory = timelineEntityFactory;
 		    m_office365CalenderService = office365CalenderService;
 		    this.globalAppSettings = globalAppSettings;
 			this.m_credentials = credentials;
-            this.panel = iIpe;
+            this.passwordProtector = passwordProtector;
         }
 
         public IEnumerable<Activity> Enumerate(Timeline timeline, int startDate, int endDate,
 			string query, DefaultNodeBehavior defaultNodeBehavior)
         {
-            Func<Group> groupFactory = () => timelineEntityFactory.Create<Group>(timeline);
-            Func<Activity> activityFactory = () => timelineEntityFactory.Create<Activity>(timeline);
-
             DayStartShift dayShift = new DayStartShift(globalAppSettings.DayStartOffset);
 
 		    ManicTime.Office365Calendar.SyncSession session = new ManicTime.Office365Calendar.SyncSession();
@@ -51,10 +48,10 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             session.UpdateTo(new DateTime(LocalDateConverter.ConvertToLocalDateTime(endDate), DateTimeKind.Unspecified).AddDays(1), dayShift);
             
             IEnumerable<Activity> activities = m_office365CalenderService.SyncCalendar(timelineEntityFactory,
-				m_credentials, session, timeline, timeline.Data, query, dayShift, panel);
+				m_credentials, session, timeline, timeline.Data, query, dayShift, passwordProtector);
 
-            foreach (Activity activity1 in activities)
-			    yield return activity1;
+            foreach (Activity activity in activities)
+			    yield return activity;
 		}
 	}
 }

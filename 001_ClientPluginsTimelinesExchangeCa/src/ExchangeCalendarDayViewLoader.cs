@@ -22,19 +22,19 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         ITimelineEntityFactory timelineEntityFactory;
         Office365Credentials m_credentials;
         Office365CalendarService m_office365CalenderService;
-        IPE panel;
+        IPE passwordProtector;
         GlobalAppSettings globalAppSettings;
 
         #endregion
 
         public ExchangeCalendarDayViewLoader(ITimelineEntityFactory timelineEntityFactory, Office365Credentials credentials,
-            Office365CalendarService office365CalenderService, IPE iIpe, GlobalAppSettings globalAppSettings)
+            Office365CalendarService office365CalenderService, IPE passwordProtector, GlobalAppSettings globalAppSettings)
         {
             this.timelineEntityFactory = timelineEntityFactory;
             this.m_office365CalenderService = office365CalenderService;
             this.globalAppSettings = globalAppSettings;
             this.m_credentials = credentials;
-            this.panel = iIpe;
+            this.passwordProtector = passwordProtector;
         }
 
         public void BeginLoad(Dictionary<Timeline, object> timelinesWithTimestamps, DateTime fromLocalTime, DateTime toLocalTime,
@@ -54,13 +54,10 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
                                                    foreach (Timeline timeline in timelines)
                                                    {
-                                                       Func<Group> groupFactory = () => timelineEntityFactory.Create<Group>(timeline);
-                                                       Func<Activity> activityFactory = () => timelineEntityFactory.Create<Activity>(timeline);
-
                                                        Activity[] activities = m_office365CalenderService.SyncCalendar(
                                                            timelineEntityFactory, m_credentials, session, timeline,
                                                            timelinesWithTimestamps[timeline],
-                                                           string.Empty, new DayStartShift(globalAppSettings.DayStartOffset), panel);
+                                                           string.Empty, new DayStartShift(globalAppSettings.DayStartOffset), passwordProtector);
 
                                                        loadResults[timeline] = new DayViewLoadResult(activities,
                                                            new Folder[0], null);
