@@ -47,12 +47,12 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
             if (timeline.AccessToken != null)
             {
-                var newTimeline = office365CalenderService.GetSelectedCalendarsWithItems(from.AddDays(-ExchangeCalendarPluginConstants.DaysToAdd), to.AddDays(ExchangeCalendarPluginConstants.DaysToAdd), timeline).ToArrayAsync().Result;
+                var calendarsWithItems = office365CalenderService.GetSelectedCalendarsWithItems(from.AddDays(-ExchangeCalendarPluginConstants.DaysToAdd), to.AddDays(ExchangeCalendarPluginConstants.DaysToAdd), timeline).ToArrayAsync().Result;
                 var timezone = office365CalenderService.GetTimezoneSetting(timeline).Result;
 
                 return GetOffice365EventItems(getNewActivity,
                     getNewGroup,
-                    newTimeline,
+                    calendarsWithItems,
                     from, to, dayStartShift,
                     timezone,
                     timeline.SelectedCalendars.IsNullOrEmpty());

@@ -26,7 +26,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         /// </summary>
         public async Task AuthenticateAsync(CancellationToken cancellationToken)
         {
-            PublicClientApplication clientApplication = (PublicClientApplication)PublicClientApplicationBuilder
+            var clientApplication = PublicClientApplicationBuilder
              .Create(AuthenticationConstants.ClientId)
              .WithAuthority(AadAuthorityAudience.AzureAdAndPersonalMicrosoftAccount, true)
              .WithRedirectUri(AuthenticationConstants.ReplyUri)
@@ -58,15 +58,15 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                 }
                 else
                 {
-                    var clientApplicationBuilder = PublicClientApplicationBuilder
+                    var clientApplication = PublicClientApplicationBuilder
                        .Create(AuthenticationConstants.ClientId)
                        .WithRedirectUri(AuthenticationConstants.ReplyUri)
                        .Build();
 
-                    clientApplicationBuilder.UserTokenCache.SetBeforeAccess(TokenCacheBeforeAccess);
-                    IEnumerable<IAccount> accounts = await clientApplicationBuilder.GetAccountsAsync().ConfigureAwait(false);
-                    clientApplicationBuilder.UserTokenCache.SetAfterAccess(CacheChanged);
-                    AuthenticationResult authenticationResult = await clientApplicationBuilder
+                    clientApplication.UserTokenCache.SetBeforeAccess(TokenCacheBeforeAccess);
+                    IEnumerable<IAccount> accounts = await clientApplication.GetAccountsAsync().ConfigureAwait(false);
+                    clientApplication.UserTokenCache.SetAfterAccess(CacheChanged);
+                    AuthenticationResult authenticationResult = await clientApplication
                         .AcquireTokenSilent(AuthenticationConstants.GraphScopes, accounts.FirstOrDefault())
                         .ExecuteAsync(cancellationToken);
 
