@@ -1,4 +1,3 @@
-using ClientPlugins.Timelines.ExchangeCalendar;
 using ClientPlugins.Timelines.ExchangeCalendar.Wizard;
 using ManicTime;
 using ManicTime.Office365Calendar;

@@ -82,9 +82,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         {
             await RefreshTokenIfHaveToAndUpdateTimeline(timeline).ConfigureAwait(false);
 
-            var calendars = await dataAccessApi.GetCalendars( office365Credentials.AccessToken ).ConfigureAwait(false);
-
-            return calendars;
+            return await dataAccessApi.GetCalendars( office365Credentials.AccessToken ).ConfigureAwait(false);
         }
 
         public async Task<Office365CalendarViewModelItem[]> GetCalendarViewModelItems()
@@ -105,8 +103,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         public async Task<Office365TimeZone> GetTimezoneSetting(ExchangeCalendarTimeline timeline = null)
         {
             await RefreshTokenIfHaveToAndUpdateTimeline(timeline).ConfigureAwait(false);
-            var response = await dataAccessApi.GetCalendarTimeZoneSetting( office365Credentials.AccessToken ).ConfigureAwait(false);
-            return response;
+            return await dataAccessApi.GetCalendarTimeZoneSetting( office365Credentials.AccessToken ).ConfigureAwait(false);
         }
         
         private async Task RefreshTokenIfHaveToAndUpdateTimeline(ExchangeCalendarTimeline timeline, CancellationToken cancellationToken = default)

@@ -282,7 +282,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
                 }
                 else
                 {
-                    ViewHelper.ShowMessage(System.Windows.Application.Current.MainWindow, Translation.Current[TranslationKeys.NoCalendarsSelected], Translation.Current[TranslationKeys.Timelines], MessageButtons.Ok);
+                    ViewHelper.ShowMessage(Application.Current.MainWindow, Translation.Current[TranslationKeys.NoCalendarsSelected], Translation.Current[TranslationKeys.Timelines], MessageButtons.Ok);
                     this.NoCalendarsSelectedMessageVisible = true;
                     return false;
                 }
