@@ -34,10 +34,10 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
         /// <summary>
         /// The timeline's events over the session's range, a day at a time as the importer takes them, read with the
-        /// timeline's stored token or, for a legacy timeline, its e-mail and password decrypted by the IPE.
+        /// timeline's stored token or, for a legacy timeline, its e-mail and password decrypted by the password protector.
         /// </summary>
         public Activity[] SyncCalendar(ITimelineEntityFactory timelineEntityFactory, Office365Credentials credentials, SyncSession session,
-            Timeline timeline, object timestamp, string query, DayStartShift dayStartShift, IPE ipe)
+            Timeline timeline, object timestamp, string query, DayStartShift dayStartShift, IPE passwordProtector)
         {
             var calendarTimeline = (ExchangeCalendarTimeline)timeline;
             if (calendarTimeline.AccessToken != null)
@@ -50,7 +50,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                     () => timelineEntityFactory.Create<Group>(timeline),
                     () => timelineEntityFactory.Create<Activity>(timeline),
                     from, from.AddDays(1) < session.To ? from.AddDays(1) : session.To,
-                    this, ipe.Decrypt, dayStartShift));
+                    this, passwordProtector.Decrypt, dayStartShift));
             }
             return activities.ToArray();
         }
