@@ -40,8 +40,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar
                     () => _timelineEntityFactory.Create<Group>(timeline),
                     () => _timelineEntityFactory.Create<Activity>(timeline),
                     ((GoogleCalendarTimeline)timeline).CalendarsToShow,
-                    day.AsStartDateTime((TimeSpan)shift),
-                    day.AsEndDateTime((TimeSpan)shift));
+                    day.AsStartDateTime(shift),
+                    day.AsEndDateTime(shift));
                 foreach (var item in events.OrderByDescending(a => a.EndTime))
                 {
                     yield return item;

@@ -1,4 +1,5 @@
 using Finkit.ManicTime.Client.Views.DayView;
+using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Folders;
 using Finkit.ManicTime.Plugins.Groups;
@@ -14,10 +15,10 @@ namespace ClientPlugins.Timelines.GoogleCalendar
 {
     public class GoogleCalendarDayViewLoader : IDayViewLoader
     {
-        private readonly Finkit.ManicTime.Plugins.ITimelineEntityFactory _timelineEntityFactory;
+        private readonly ITimelineEntityFactory _timelineEntityFactory;
         private readonly GoogleCalendarImporter _googleCalendarImporter;
 
-        public GoogleCalendarDayViewLoader(Finkit.ManicTime.Plugins.ITimelineEntityFactory timelineEntityFactory, GoogleCalendarImporter googleCalendarImporter)
+        public GoogleCalendarDayViewLoader(ITimelineEntityFactory timelineEntityFactory, GoogleCalendarImporter googleCalendarImporter)
         {
             _timelineEntityFactory = timelineEntityFactory;
             _googleCalendarImporter = googleCalendarImporter;
@@ -32,8 +33,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar
                     {
                         try
                         {
-                            onLoadComplete(new[] { curTimeline }.ToDictionary(a => a, a => new DayViewLoadResult(_googleCalendarImporter.GetEvents(((GoogleCalendarTimeline)a).TimelineKey, () => _timelineEntityFactory.Create<Group>(curTimeline), () => _timelineEntityFactory.Create<Finkit.ManicTime.Plugins.Activities.Activity>(curTimeline), ((GoogleCalendarTimeline)a).CalendarsToShow, fromLocalTime, toLocalTime)
-                              , new Finkit.ManicTime.Plugins.Folders.Folder[0],
+                            onLoadComplete(new[] { curTimeline }.ToDictionary(a => a, a => new DayViewLoadResult(_googleCalendarImporter.GetEvents(((GoogleCalendarTimeline)a).TimelineKey, () => _timelineEntityFactory.Create<Group>(curTimeline), () => _timelineEntityFactory.Create<Activity>(curTimeline), ((GoogleCalendarTimeline)a).CalendarsToShow, fromLocalTime, toLocalTime)
+                              , new Folder[0],
                               null)), null);
                         }
                         catch (Exception ex)

@@ -37,10 +37,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar
                 {
                     if (calendarEvent.IsAllDay)
                     {
-                        var endTime = calendarEvent.EndTime;
-
-                        if ((endTime.DateTime.FromUnshiftedDateTime() > from.AsStartDate((TimeSpan)dayStartShift)) &&
-                            (calendarEvent.StartTime.DateTime.FromUnshiftedDateTime() <= to.AsStartDate((TimeSpan)dayStartShift)))
+                        if ((calendarEvent.EndTime.DateTime.FromUnshiftedDateTime() > from.AsStartDate(dayStartShift)) &&
+                            (calendarEvent.StartTime.DateTime.FromUnshiftedDateTime() <= to.AsStartDate(dayStartShift)))
                         {
                             return true;
                         }

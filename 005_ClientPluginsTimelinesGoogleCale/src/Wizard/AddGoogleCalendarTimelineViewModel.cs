@@ -141,9 +141,9 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 				IsRefreshing = true;
 				ShowCancelButton = true;
 
-				cancelCancellationTokenSource = new CancellationTokenSource();
+				cancellationTokenSource = new CancellationTokenSource();
 
-				await InitUserCredential(cancelCancellationTokenSource.Token);
+				await InitUserCredential(cancellationTokenSource.Token);
 
 			}
 			catch (OperationCanceledException)
@@ -158,7 +158,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 			{
 				ShowCancelButton = false;
 				IsRefreshing = false;
-				cancelCancellationTokenSource = null;
+				cancellationTokenSource = null;
 			}
 
 			try
@@ -176,9 +176,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 
 		async Task<bool> InitUserCredential(CancellationToken cancellationToken)
 		{
-			var newUserCredential = await googleCalendarService.GetCredentialsAsync(googleProfileKey, cancellationToken);
-
-			userCredential = newUserCredential;
+			userCredential = await googleCalendarService.GetCredentialsAsync(googleProfileKey, cancellationToken);
 			return userCredential != null;
 		}
 
@@ -205,7 +203,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 
 		public override async Task<bool> CanMoveToNextPage()
 		{
-			return await Task.Factory.StartNew(() => Application.Current.Dispatcher.Invoke(() => { return OnMoveForward(); }));
+			return await Task.Factory.StartNew(() => Application.Current.Dispatcher.Invoke(OnMoveForward));
 		}
 
 		private bool OnMoveForward()
@@ -271,15 +269,15 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 
 		protected override void OnCancel()
 		{
-			if (cancelCancellationTokenSource != null)
+			if (cancellationTokenSource != null)
 			{
-				cancelCancellationTokenSource.Cancel();
-				cancelCancellationTokenSource.Dispose();
+				cancellationTokenSource.Cancel();
+				cancellationTokenSource.Dispose();
 
 				OnCloseRequested(MessageButtons.Cancel);
 			}
 		}
 
-		CancellationTokenSource cancelCancellationTokenSource = null;
+		CancellationTokenSource cancellationTokenSource = null;
 	}
 }
