@@ -11,6 +11,7 @@ using Finkit.ManicTime.Shared.Helpers;
 using Finkit.ManicTime.Common;
 using Finkit.ManicTime.Shared.Logging;
 using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.ManicTimeGrammar;
 namespace ClientPlugins.Timelines.OutlookCalendar
 {
   public class OutlookCalendarActivityFetcher : IActivityFetcher
@@ -32,18 +33,18 @@ namespace ClientPlugins.Timelines.OutlookCalendar
         int startDate,
         int endDate,
         string query,
-        Finkit.ManicTime.Shared.ManicTimeGrammar.DefaultNodeBehavior defaultNodeBehavior)
+        DefaultNodeBehavior defaultNodeBehavior)
     {
         DayStartShift dayStartShift = _globalAppSettings.GetSnapshot().GetDayStartShift();
         for (int date = endDate; date >= startDate; date--)
         {
-          var timelines = OutlookCalendarImporter.GetEvents((timeline as OutlookCalendarTimeline).OutlookCalendars, (timeline as OutlookCalendarTimeline).UseCategories, () => _timelineEntityFactory.Create<Group>(timeline),
+          var activities = OutlookCalendarImporter.GetEvents((timeline as OutlookCalendarTimeline).OutlookCalendars, (timeline as OutlookCalendarTimeline).UseCategories, () => _timelineEntityFactory.Create<Group>(timeline),
               () => _timelineEntityFactory.Create<Activity>(timeline), date.AsStartDateTime(dayStartShift), date.AsEndDateTime(dayStartShift), dayStartShift
           );
 
-          foreach (var t in timelines.OrderByDescending(a => a.EndTime))
+          foreach (var activity in activities.OrderByDescending(a => a.EndTime))
           {
-            yield return t;
+            yield return activity;
           }
           
         }

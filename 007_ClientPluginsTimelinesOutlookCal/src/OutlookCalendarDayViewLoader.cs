@@ -39,14 +39,14 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                 {
                     try
                     {
-                        onLoadComplete(new[] { (Timeline)timeline }.ToDictionary(a => a, a => new DayViewLoadResult(OutlookCalendarImporter.GetEvents((timeline as OutlookCalendarTimeline).OutlookCalendars, (timeline as OutlookCalendarTimeline).UseCategories, () => _timelineEntityFactory.Create<Group>(timeline),
+                        onLoadComplete(new[] { timeline }.ToDictionary(a => a, a => new DayViewLoadResult(OutlookCalendarImporter.GetEvents((timeline as OutlookCalendarTimeline).OutlookCalendars, (timeline as OutlookCalendarTimeline).UseCategories, () => _timelineEntityFactory.Create<Group>(timeline),
                                   () => _timelineEntityFactory.Create<Activity>(timeline), fromLocalTime, toLocalTime, _globalAppSettings.GetSnapshot().GetDayStartShift()
                                   ), new Folder[0], null)), null);
                     }
                     catch (Exception e)
                     {
                         ApplicationLog.WriteError(e);
-                        onLoadComplete(new[] { (Timeline)timeline }.ToDictionary(a => a, a => (DayViewLoadResult)null), e);
+                        onLoadComplete(new[] { timeline }.ToDictionary(a => a, a => (DayViewLoadResult)null), e);
                     }
                 }
             }

@@ -198,9 +198,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                 Marshal.ReleaseComObject(ns);
                 Marshal.ReleaseComObject(session);
 
-                var coll = activities.ToArray();
-
-                return coll;
+                return activities.ToArray();
             }
             finally
             {
@@ -214,8 +212,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
             object outlookApp = null;
             try
             {
-                Type outLookType;
-                outLookType = Type.GetTypeFromProgID("Outlook.Application");
+                Type outLookType = Type.GetTypeFromProgID("Outlook.Application");
                 if(outLookType == null)
                 {
                     throw new InvalidOperationException("Outlook is not installed on this machine.");
@@ -241,7 +238,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 
         static void AddFolders(List<OutlookCalendarFolder> folders, string path, object parentFolder, int depth)
         {
-            object item = InvokeMember(parentFolder, ("GetFirst"), System.Reflection.BindingFlags.InvokeMethod);
+            object item = InvokeMember(parentFolder, "GetFirst", System.Reflection.BindingFlags.InvokeMethod);
             while (item != null)
             {
                 try
@@ -272,7 +269,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                 finally
                 {
                     Marshal.ReleaseComObject(item);
-                    item = InvokeMember(parentFolder, ("GetNext"), System.Reflection.BindingFlags.InvokeMethod);
+                    item = InvokeMember(parentFolder, "GetNext", System.Reflection.BindingFlags.InvokeMethod);
                 }
             }
 

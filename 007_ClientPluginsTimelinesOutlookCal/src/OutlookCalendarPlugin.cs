@@ -16,7 +16,7 @@ public class OutlookCalendarPlugin
 {
 	public const string SourceTypeName = "ManicTime/OutlookCalendar";
 	public const string TimelineTypeName = "ManicTime/OutlookCalendar";
-	private const string nameId = "ManicTime.Plugin.OutlookCalendar.Name";
+	private const string NameTranslationKey = "ManicTime.Plugin.OutlookCalendar.Name";
 
 	public OutlookCalendarPlugin(
 		ITranslator translator,
@@ -38,12 +38,12 @@ public class OutlookCalendarPlugin
 				timeline => timeline.TimelineType.GetDefaultDisplayName()));
 
 		timelineTypeRegistry.RegisterTimeline(
-			timelineType = new TimelineType(pluginContext.Spec, SourceTypeName, () => translator.GetTranslation(nameId))
+			timelineType = new TimelineType(pluginContext.Spec, SourceTypeName, () => translator.GetTranslation(NameTranslationKey))
 				.WithAllowMultipleInstances(true));
 
 		timelineTypeRegistry.RegisterTimelineEntityFactory(SourceTypeName, () => new SingleGroupActivity());
 
-		sourceTypeRegistry.RegisterSourceType(new SourceType(SourceTypeName, () => translator.GetTranslation(nameId), 9)
+		sourceTypeRegistry.RegisterSourceType(new SourceType(SourceTypeName, () => translator.GetTranslation(NameTranslationKey), 9)
 			.WithHelpTopic(WebTopics.HelpAddOutlookTimeline));
 
 		sourceTypeRegistry.RegisterAddTimelineViewModelFactory(SourceTypeName, () => createAddOutlookCalendarSourceTimelineViewModel());

@@ -1,12 +1,13 @@
 using ClientPlugins.Timelines.OutlookCalendar.Wizard;
 using Finkit.ManicTime.Common;
+using ManicTime;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace ClientPlugins.Timelines.OutlookCalendar;
 
-public class OutlookCalendarPluginServiceConfigurator : ManicTime.IServiceConfigurator
+public class OutlookCalendarPluginServiceConfigurator : IServiceConfigurator
 {
-	public void ConfigureServices(Microsoft.Extensions.DependencyInjection.IServiceCollection services)
+	public void ConfigureServices(IServiceCollection services)
 	{
 		services.AddSingleton<OutlookCalendarDayViewLoader>();
 		services.AddSingleton<OutlookCalendarActivityFetcher>();

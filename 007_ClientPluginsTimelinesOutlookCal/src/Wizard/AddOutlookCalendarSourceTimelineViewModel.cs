@@ -243,15 +243,15 @@ namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
                     () => m_timelineEntityFactory.Create<Activity>(outlookCalendarTimeline),
                     Clock.Now().Date,
                     Clock.Now().AddDays(1).Date,
-                    (TimeSpan)m_globalAppSettings.GetSnapshot().GetDayStartShift());
+                    m_globalAppSettings.GetSnapshot().GetDayStartShift());
 
                 if (State.EditedTimeline == null)
                 {
-                    State.AddTimeline((Timeline)outlookCalendarTimeline);
+                    State.AddTimeline(outlookCalendarTimeline);
                 }
                 else
                 {
-                    State.UpdateTimeline((Timeline)outlookCalendarTimeline);
+                    State.UpdateTimeline(outlookCalendarTimeline);
                 }
 
                 return true;
