@@ -7,7 +7,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar.Wizard;
 public class OutlookCalendarModelItem : INotifyPropertyChanged
 {
 	private bool _isChecked;
-	private ClientPlugins.Timelines.OutlookCalendar.OutlookCalendarFolder? _outlookCalendarFolder;
+	private OutlookCalendarFolder? _outlookCalendarFolder;
 
 	public bool IsChecked
 	{
@@ -20,7 +20,7 @@ public class OutlookCalendarModelItem : INotifyPropertyChanged
 		}
 	}
 
-	public ClientPlugins.Timelines.OutlookCalendar.OutlookCalendarFolder? OutlookCalendarFolder
+	public OutlookCalendarFolder? OutlookCalendarFolder
 	{
 		get => _outlookCalendarFolder;
 		set
